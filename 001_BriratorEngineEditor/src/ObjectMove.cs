@@ -1,0 +1,11 @@
+using Brirator.Engine.Data.Data;
+using Brirator.Engine.Global;
+
+namespace Brirator.Engine.Editor;
+
+internal sealed record ObjectTarget(ObjectKey Key) : MoveTarget;
+
+/// <summary>
+/// Guid is a short id; Detach and Carry both default false.
+/// </summary>
+internal sealed record GroupTarget(short Guid, bool Detach = false, bool Carry = false) : MoveTarget;
