@@ -132,7 +132,7 @@ internal sealed class ActionEditor
             short created = -1;
 
             return Commit(
-                () => ActionEditing.Create(_source, area, ref created),
+                () => ActionEditing.Create(_source, area, out created),
                 () => created);
         };
     }

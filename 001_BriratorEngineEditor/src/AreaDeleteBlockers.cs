@@ -138,7 +138,7 @@ internal sealed class AreaEditor
                 _source,
                 (corner.X, corner.Y),
                 (opposite.X, opposite.Y),
-                ref created),
+                out created),
             () => created);
     }
 
@@ -158,7 +158,7 @@ internal sealed class AreaEditor
                 _source,
                 (centre.X, centre.Y),
                 radius,
-                ref created),
+                out created),
             () => created);
     }
 

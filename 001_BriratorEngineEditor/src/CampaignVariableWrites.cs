@@ -113,7 +113,7 @@ internal sealed class CampaignVariableWrites
             // The picker's negative width leaves room for the Remove button on the same line.
             var reserved = EditorText.ButtonRoom("Remove");
             var chosen = _picker.Draw("##variable", variable < 0 ? null : variable, source,
-                corrections: true, -reserved);
+                forWrite: true, -reserved);
             // Choosing the variable already held asks for nothing.
             if (chosen is { } picked && picked != variable)
                 request = new SetWriteRequest(slot, picked, Kept(layer, code));

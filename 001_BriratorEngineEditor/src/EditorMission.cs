@@ -219,7 +219,7 @@ internal sealed class EditorMission
         var tables = PlacementTables.Load(content);
         // Placed with no elevation source; heights come from the settle steps below, which need
         // the loaded scene's terrain.
-        var plan = LayoutPlacement.Place(source.Layout, tables, elevationOf: null);
+        var plan = LayoutPlacement.Place(source.Layout, tables, overrides: null);
         var objects = SceneSync.Create(scene, source, plan);
         // The index pairs the placement plan with the scene objects made for it, and the scene
         // settle and all later parts rely on that pairing.

@@ -202,7 +202,7 @@ internal sealed class GroupView
 
         // The off-scene note takes precedence over the trigger text.
         if (group.OffScene)
-            EditorText.Note(MissionText.OffScene(group.ArrivalVerb));
+            EditorText.Note(MissionText.OffScene(group.ArrivalVerb, false));
         else if (trigger != -1)
             EditorText.Wrapped("Not in the mission until that trigger activates; then it arrives " +
                                MissionText.Arrival(group.ArrivalVerb) + ".");

@@ -96,7 +96,7 @@ internal sealed class HercPlacer
                 return noJoin;
             }
 
-            return Commit(typeIndex, () => HercGroups.Join(source, joined, herc, ref mech), () => mech);
+            return Commit(typeIndex, () => HercGroups.Join(source, joined, herc, out mech), () => mech);
         }
 
         return Commit(typeIndex, () => HercGroups.Create(source, herc, (short)side, x, y, out mech, out _), () => mech);
@@ -179,7 +179,7 @@ internal sealed class HercPlacer
         var herc = HercGroups.Machine((short)typeIndex, weap, agencies);
         var mech = (short)-1;
         // A herc that fills a slot leaves the selection as it was.
-        return Commit(typeIndex, () => HercGroups.JoinSlot(source, group, slot, herc, ref mech), () => mech, select: false);
+        return Commit(typeIndex, () => HercGroups.JoinSlot(source, group, slot, herc, out mech), () => mech, select: false);
     }
 
     /// <summary>
@@ -227,7 +227,7 @@ internal sealed class HercPlacer
         var joined = mech();
         // The edit went through, but no object sits under that row and id. It is undone, and the
         // herc is neither recorded nor selected.
-        if (_index.ObjectOf(new(MechRow, joined)) is null)
+        if (_index.ObjectOf(new ObjectKey(MechRow, joined)) is null)
         {
             _sync.Undo(edit);
             return $"The install has no HERC type {typeIndex}.";
@@ -239,7 +239,7 @@ internal sealed class HercPlacer
         if (select)
         {
             // Keyed by the same row and id the scene check used.
-            _selection.Current = new(MechRow, joined);
+            _selection.Current = new ObjectSelection(MechRow, joined);
         }
 
         return null;

@@ -97,7 +97,7 @@ internal sealed class ObjectView
 		}
 
 		ImGui.Separator();
-		_team.Draw(group.Guid, informational: true);
+		_team.Draw(group.Guid, ofMember: true);
 		_loadout.Draw(sel);
 
 		ImGui.Separator();
@@ -130,7 +130,7 @@ internal sealed class ObjectView
 		// ever shows.
 		if (group.OffScene)
 		{
-			EditorText.Note(MissionText.OffScene(group.ArrivalVerb, insideList: true));
+			EditorText.Note(MissionText.OffScene(group.ArrivalVerb, member: true));
 		}
 		else if (group.Waiting)
 		{
@@ -277,7 +277,7 @@ internal sealed class ObjectView
 		bool editZ = PointMover.HasOwnHeight(sel);
 		ImGui.Text("Position, in world units:");
 		ImGui.PushID("position");
-		Vec3i? typed = _point.Draw(sel, pos, editZ, nudgeY: true);
+		Vec3i? typed = _point.Draw(sel, pos, editZ, enabled: true);
 		ImGui.PopID();
 		if (!editZ)
 		{
@@ -388,7 +388,7 @@ internal sealed class ObjectView
 		ImGui.EndDisabled();
 		if (current != -1)
 		{
-			_links.Trigger(current, childBelow: 0f);
+			_links.Trigger(current, reserve: 0f);
 		}
 
 		ImGui.PopID();

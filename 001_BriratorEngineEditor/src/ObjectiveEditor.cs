@@ -112,10 +112,10 @@ internal sealed class ObjectiveEditor
             if (why is not null)
                 return why;
 
-            // Create fills this through the ref. The selector reads it only after the edit has
+            // Create fills this through the out. The selector reads it only after the edit has
             // run, so it sees the new objective's index.
             int record = -1;
-            return Commit(() => ObjectiveEditing.Create(_source, kind, subject, ref record),
+            return Commit(() => ObjectiveEditing.Create(_source, kind, subject, out record),
                 () => record);
         };
     }

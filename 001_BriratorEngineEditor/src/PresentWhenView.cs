@@ -217,7 +217,7 @@ internal sealed class PresentWhenView
             EditorText.Note("and");
         }
 
-        short? variable = _picker.Draw("##variable", clause.Variable, _editor.Source, scope: false, -1);
+        short? variable = _picker.Draw("##variable", clause.Variable, _editor.Source, forWrite: false, -1);
 
         if (variable is { } chosen && chosen != clause.Variable)
         {
@@ -228,7 +228,7 @@ internal sealed class PresentWhenView
         float buttons = ImGui.CalcTextSize("Remove").X + (ImGui.GetStyle().FramePadding.X * 2);
         float width = ImGui.GetContentRegionAvail().X - buttons - (ImGui.GetStyle().ItemSpacing.X * 2);
 
-        VariableMeaning? meaning = CampaignVariableLabels.MeaningOf(clause, campaign: false);
+        VariableMeaning? meaning = CampaignVariableLabels.MeaningOf(clause, atDebrief: false);
 
         if (meaning is not null)
         {
@@ -328,7 +328,7 @@ internal sealed class PresentWhenView
             EditorText.Note("and");
         }
 
-        if (_picker.Draw("##variable", null, _editor.Source, scope: false, -1) is short variable)
+        if (_picker.Draw("##variable", null, _editor.Source, forWrite: false, -1) is short variable)
         {
             // Cleared before asking, so the new-test row closes whether or not the request goes
             // through.

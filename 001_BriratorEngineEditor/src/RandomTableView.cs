@@ -123,7 +123,7 @@ internal sealed class RandomTableView
                     // [50, 50] with 30 entered first requests [30, 50].
                     decimal[] requested = percents.ToArray();
                     requested[index] = chance;
-                    _editor.RequestChances(table.Guid, requested, include: true);
+                    _editor.RequestChances(table.Guid, requested, selectTable: true);
                 }
 
                 ImGui.SameLine();
@@ -164,7 +164,7 @@ internal sealed class RandomTableView
                 ImGui.SameLine();
                 if (ImGui.SmallButton("Remove"))
                 {
-                    _editor.RequestRemove(table.Guid, option.Range, include: true);
+                    _editor.RequestRemove(table.Guid, option.Range, selectTable: true);
                 }
             }
 
@@ -187,7 +187,7 @@ internal sealed class RandomTableView
             {
                 // When users show several different options, the lowest index is copied.
                 RandomTableOption copied = table.Options[shown.Count > 0 ? shown.Min() : 0];
-                _editor.RequestAdd(table.Guid, copied.Range, include: true);
+                _editor.RequestAdd(table.Guid, copied.Range, selectTable: true);
             }
 
             ImGui.EndDisabled();

@@ -129,7 +129,7 @@ internal sealed class RouteView
                 }
 
                 offered = true;
-                if (NameText.Selectable(_links.Names.Group(group.Guid), $"walk{group.Guid}"))
+                if (NameText.Selectable(_links.Names.Group(group.Guid), $"walk{group.Guid}", false))
                 {
                     _orders.RequestRoute(group.Guid, 0, placed.Guid);
                 }

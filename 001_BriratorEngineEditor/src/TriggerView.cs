@@ -390,7 +390,7 @@ internal sealed class TriggerView(
         {
             foreach (var area in Layout.Entries<TriggerArea12>())
             {
-                if (NameText.Selectable(Names.Area(area.Guid), $"area{area.Guid}"))
+                if (NameText.Selectable(Names.Area(area.Guid), $"area{area.Guid}", false))
                 {
                     picked = area.Guid;
                 }
