@@ -331,14 +331,14 @@ internal sealed class HelpWindow
         var step = ImGui.GetFontSize() * 1.4f;
         // Each depth adds a step of 1.4 font heights. At a 16-pixel font, a top-level row is
         // indented 22.4 pixels and a nested one 44.8.
-        var margin = step * (item.Depth + 1);
+        var margin = step * (item.Level + 1);
         ImGui.Indent(margin);
 
         var dot = ImGui.GetCursorScreenPos();
         var font = ImGui.GetFontSize();
         var colour = ImGui.GetColorU32(ImGuiCol.Text);
         var draws = ImGui.GetWindowDrawList();
-        if (item.Number is { } number)
+        if (item.Marker is { } number)
         {
             var text = $"{number}.";
             // Right-aligned to end 0.35 font heights left of the text, so "9." and "10." end in
