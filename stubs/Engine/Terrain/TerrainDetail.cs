@@ -1,0 +1,18 @@
+// Stands in for the engine's TerrainDetail (real work): the terrain detail option the game keeps in its Prefs.cfg.
+namespace Brirator.Engine.Terrain;
+
+public static class TerrainDetail
+{
+    const string Prefs = "Prefs.cfg";
+    const int DetailOption = 12;
+
+    /// <summary>The level set in the working folder's Prefs.cfg, 0 without one.</summary>
+    public static int LevelFrom(string dataDirectory)
+    {
+        var path = Directory.Exists(dataDirectory)
+            ? Directory.EnumerateFiles(dataDirectory).FirstOrDefault(file => Path.GetFileName(file).Equals(Prefs, StringComparison.OrdinalIgnoreCase))
+            : null;
+        var bytes = path is null ? [] : File.ReadAllBytes(path);
+        return bytes.Length > DetailOption ? bytes[DetailOption] : 0;
+    }
+}
