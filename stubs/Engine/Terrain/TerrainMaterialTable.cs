@@ -1,15 +1,16 @@
-// Stands in for the engine's TerrainMaterialTable (real work): the ground materials the install's dat/TERRMAT.DAT lists,
-// each two little-endian shorts: its block shift and the lowest height step it covers.
+// Stands in for the engine's TerrainMaterialTable (real work): the ground materials listed in the install's
+// DAT\TERRMAT.TXT, one a line by material number: "blockShift lowest".
+using System.Text;
 using Brirator.Engine.Content;
 
 namespace Brirator.Engine.Terrain;
 
-/// <summary>A ground material: its texture repeats every 2^BlockShift cells and it covers heights from Lowest up.</summary>
+/// <summary>A ground material: its texture repeats every 2^BlockShift cells and it covers height steps from Lowest up.</summary>
 public sealed record TerrainMaterial(int BlockShift, int Lowest);
 
 public sealed class TerrainMaterialTable
 {
-    public const string Folder = "dat", File = "TERRMAT.DAT";
+    const string File = "TERRMAT.TXT";
 
     readonly TerrainMaterial[] _materials;
 
@@ -21,9 +22,11 @@ public sealed class TerrainMaterialTable
 
     public static TerrainMaterialTable Load(GameContent content)
     {
-        var bytes = content.Read(Folder, File) ?? throw new FileNotFoundException($"The install has no {Folder}/{File}.");
-        if (bytes.Length < 4) throw new InvalidDataException($"{File} lists no material.");
-        return new([.. Enumerable.Range(0, bytes.Length / 4).Select(i =>
-            new TerrainMaterial(BitConverter.ToInt16(bytes, i * 4), BitConverter.ToInt16(bytes, i * 4 + 2)))]);
+        var bytes = content.Read("dat", File) ?? throw new FileNotFoundException($"The install has no DAT\\{File}.", File);
+        return new([.. Encoding.ASCII.GetString(bytes).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var shift, var lowest]
+                && int.TryParse(shift, out var s) && int.TryParse(lowest, out var l)
+                ? new TerrainMaterial(s, l)
+                : throw new InvalidDataException($"Not a terrain material: {line}"))]);
     }
 }
