@@ -101,12 +101,12 @@ internal sealed class MissionOutliner
 
             var tables = Tables.All;
             var conditions = Conditions.Listed.Where(condition => !tables.Contains(condition.GUID)).ToList();
-            bool condition = _selection.Current is ConditionSelection;
-            if (Header("Random tables", tables.Count, condition))
+            bool onCondition = _selection.Current is ConditionSelection;
+            if (Header("Random tables", tables.Count, onCondition))
                 foreach (var table in tables)
                     Row(new RecordName(Tables.Title(Tables.Read(table))), new ConditionSelection(table));
 
-            if (Header("Conditions", conditions.Count, condition))
+            if (Header("Conditions", conditions.Count, onCondition))
                 foreach (var record in conditions)
                     Row(new RecordName($"Condition {record.GUID}: {ConditionEditing.Describe(_source.Mission, record)}"),
                         new ConditionSelection(record.GUID));
