@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DorbeVia.Core.Io.Transform.Msn14;
 
 namespace DorbeVia.Core.Data.File.Msn;
 

@@ -1,4 +1,5 @@
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn14;
 
 namespace DorbeVia.Core.Data.File.Msn;
 

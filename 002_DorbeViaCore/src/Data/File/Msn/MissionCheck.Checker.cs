@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn;
 
 namespace DorbeVia.Core.Data.File.Msn;
 

@@ -1,5 +1,6 @@
 using System.IO;
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn;
 using DorbeVia.Core.Data.File.Msn.Script;
 
 namespace DorbeVia.Core.Data.File.Msn;

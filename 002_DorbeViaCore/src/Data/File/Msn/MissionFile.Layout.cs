@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn14;
 
 namespace DorbeVia.Core.Data.File.Msn;
 

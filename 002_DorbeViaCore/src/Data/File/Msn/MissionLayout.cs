@@ -1,4 +1,6 @@
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn;
+using DorbeVia.Core.Io.Transform.Msn14;
 
 namespace DorbeVia.Core.Data.File.Msn
 {
@@ -11,6 +13,11 @@ namespace DorbeVia.Core.Data.File.Msn
     /// </summary>
     public sealed class MissionLayout
     {
+        /// <summary>
+        /// The value of a reference or word that is not set.
+        /// </summary>
+        public const short Unset = -1;
+
         /// <summary>
         /// The rows whose records are keyed by GUID.
         /// </summary>

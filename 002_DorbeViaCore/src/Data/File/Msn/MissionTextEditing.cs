@@ -19,6 +19,9 @@ public readonly record struct TextOwner(int Row, int Record, MissionTextList? Li
 /// <summary>The mission's text editing, beyond reading and resaying it.</summary>
 public static class MissionTextEditing
 {
+    /// <summary>The reference that names nothing.</summary>
+    public const short None = -1;
+
     /// <summary>The longest text a mission may carry: the strings order's layout draws fifty lines.</summary>
     public const int LineCap = 50;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using DorbeVia.Core.Io.Transform.Msn14;
 
 namespace DorbeVia.Core.Data.File.Msn;
 

@@ -1,6 +1,7 @@
 namespace DorbeVia.Core.Data.File.Msn;
 
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn14;
 
 public static class RandomTableEditing
 {

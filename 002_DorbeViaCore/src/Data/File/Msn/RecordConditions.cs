@@ -1,5 +1,6 @@
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn14;
 using System;
 using System.Collections.Generic;
 using System.Linq;

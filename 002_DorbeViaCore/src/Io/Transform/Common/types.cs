@@ -244,7 +244,13 @@ public sealed class MissionProvenance
 }
 
 // A record of the mission engine's data file: its Row and its position within that row.
-public readonly record struct MsnRecordId(Int32 Row, Int32 Index);
+public readonly record struct MsnRecordId(Int32 Row, Int32 Index)
+{
+    // The rows of the mission file, as MsnRows numbers them.
+    public const Int32 Conditions = 1, Settings = 2, MovieData = 3, Texts = 4, Debriefs = 5, MapPoints = 6,
+        Headings = 7, WaypointGroups = 8, TriggerAreas = 9, Actions = 10, ActionTimers = 11, Mechs = 12,
+        Flyers = 13, Bases = 14, Orders = 15, Groups = 16, Objectives = 17;
+}
 
 // A slot of script.dat: the block (1 to 13) and the index within that block.
 public readonly record struct ScriptDatSlot(Int32 Block, Int32 Index);
