@@ -2,7 +2,7 @@ using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform.Msn;
 using DorbeVia.Core.Io.Transform.Msn14;
 
-public class MissionFileTests
+public partial class MissionFileTests
 {
     private static readonly MissionFileTransformer Msn = new();
 
