@@ -5,6 +5,7 @@ using System.Linq;
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform;
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn;
 using Brirator.Engine.Content;
 using Brirator.Engine.Shell;
 

@@ -1,5 +1,6 @@
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn14;
 using ConditionSource = global::DorbeVia.Core.Data.File.Msn.MissionDocument;
 using Conditions = global::DorbeVia.Core.Data.File.Msn.ConditionEditing;
 

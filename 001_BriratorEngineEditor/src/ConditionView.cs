@@ -1,4 +1,5 @@
 using DorbeVia.Core.Data.File.Msn;
+using DorbeVia.Core.Io.Transform.Msn14;
 using ConditionSource = global::DorbeVia.Core.Data.File.Msn.MissionDocument;
 using Conditions = global::DorbeVia.Core.Data.File.Msn.ConditionEditing;
 using ImGui = ImGuiNET.ImGui;

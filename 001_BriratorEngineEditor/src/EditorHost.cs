@@ -10,6 +10,7 @@ using DorbeVia.Core.Data.File.Dat.Sim;
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform;
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn;
 using ImGuiNET;
 using Silk.NET.Core.Contexts;
 using Silk.NET.Input;

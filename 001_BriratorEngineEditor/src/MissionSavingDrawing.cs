@@ -4,6 +4,7 @@ using Brirator.Engine.Platform;
 using Brirator.Engine.Shell;
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn;
 using ImGuiNET;
 using Silk.NET.Input;
 

@@ -5,6 +5,7 @@ using Brirator.Engine.Sim;
 using Brirator.Engine.World;
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn14;
 using ImGuiNET;
 
 namespace Brirator.Engine.Editor;

@@ -23,7 +23,7 @@ public class MissionFileTransformer : ByteTransformer<MissionFile>
     private int _left;
 
     /// <summary>Null where the bytes end too soon for a row or a count is negative.</summary>
-    public override MissionFile Parse(byte[] inputArray)
+    public override MissionFile? Parse(byte[] inputArray)
     {
         SetBytes(inputArray);
         _left = inputArray.Length - 4;
@@ -94,7 +94,7 @@ public class MissionFileTransformer : ByteTransformer<MissionFile>
     public short[] Words(MapObject fields) => ToWords(fields);
 
     /// <summary>The next <paramref name="count"/> words, or null where fewer are left.</summary>
-    private short[] Take(int count)
+    private short[]? Take(int count)
     {
         if (count < 0 || (_left -= count * 2) < 0) return null;
         return IndexShortLEArray(count);
