@@ -1,0 +1,20 @@
+// Stands in for the engine's PlayerMachineSource (real work): where a mission's launch takes the player's HERC from.
+namespace Brirator.Engine.Shell;
+
+public enum PlayerMachineSource
+{
+    /// <summary>The campaign's own HERC for the player.</summary>
+    Campaign,
+    /// <summary>The career's HERCs, for the player and the squad.</summary>
+    Career,
+    /// <summary>A mission outside the campaign, played as its file lists the squad.</summary>
+    Custom,
+    /// <summary>The HERC the mission lists for the player.</summary>
+    FromList,
+    /// <summary>The HERC the launch's seed draws.</summary>
+    FromSeed,
+    /// <summary>A stock HERC of the type chosen on the practice screen.</summary>
+    HercType,
+    /// <summary>The practice screen's HERC, taken from its table's row 36.</summary>
+    Row36,
+}
