@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DorbeVia.Core.Io.Transform.Common;
-using DorbeVia.Core.Io.Transform.Document;
-using DorbeVia.Vol;
 
 namespace DorbeVia.Core.Data.File.Msn;
 
