@@ -161,7 +161,7 @@ public static class DebriefText
     /// This builds a rule with a single variable clause and no chance clause.
     /// </summary>
     private static PresenceRule Test(short flag, short op, short value)
-        => new([new VariableClause(flag, op, value)]);
+        => new([new VariableClause(flag, op, value)], null);
 
     /// <summary>
     /// The cases of the loss outcome, in table order.

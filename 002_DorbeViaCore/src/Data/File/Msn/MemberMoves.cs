@@ -53,7 +53,7 @@ public static class MemberMoves
 
         // Taking the last member out removes its group, so a move that would remove a group
         // the mission references is refused.
-        if (remove.EmptiedGroups.Any(emptied => emptied.Group == from && emptied.References.Any))
+        if (remove.EmptiedGroups.Any(emptied => emptied.Group == from && emptied.Namers.Any))
             return "It is the last member of its group, which would go with it, and the mission references that group.";
         return null;
     }

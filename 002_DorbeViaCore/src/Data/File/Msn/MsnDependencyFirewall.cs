@@ -150,7 +150,7 @@ public sealed record GroupDeleteCheck(
 	bool IsSquad,
 	MsnNamers Namers,
 	int Row,
-	IReadOnlyList<(short Participant, RosterDeleteCheck Check)> Members,
+	IReadOnlyList<(short Guid, RosterDeleteCheck Check)> Members,
 	IReadOnlyList<short> Kept)
 {
 	/// <summary>Whether deleting the whole group together leaves the mission intact.
