@@ -5,6 +5,9 @@ public sealed class SimRandom(uint seed)
 {
     uint _state = seed;
 
+    /// <summary>The seed it started from, for a generator that draws the same numbers again.</summary>
+    public uint Seed { get; } = seed;
+
     public SimRandom() : this((uint)Environment.TickCount) { }
 
     /// <summary>The generator from the lowest seed, so every load draws the same numbers.</summary>
