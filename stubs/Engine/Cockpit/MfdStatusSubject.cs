@@ -1,6 +1,7 @@
 // Stands in for the engine's MFD status display: real work, the names it shows for a unit's type.
 using Brirator.Engine.World;
 using DorbeVia.Core.Data.File;
+using DorbeVia.Core.Data.File.Dbsim;
 
 namespace Brirator.Engine.Cockpit;
 
@@ -11,4 +12,7 @@ public static class MfdStatusSubject
 
     /// <summary>A structure or vehicle's name on the status display: its silhouette's string; null without one.</summary>
     public static string? BaseName(BaseType baseType, StringFile? silhouettes) => silhouettes?.Text(SilhouetteNames, baseType.SilhouetteIndex);
+
+    /// <summary>A flyer type's name on the status display: the one its data leads with, else its table name.</summary>
+    public static string FlyerTypeName(FlyerSimData? flyer, string name) => flyer is { Name.Length: > 0 } ? flyer.Name : name;
 }
