@@ -84,7 +84,7 @@ public sealed class HeightGrid
                     _materials[CellIndex(cx, cy)] = (byte)materialIndex;
             }
         var half = side << CellSizeShift >> 1;
-        _footprints.Add(((left << CellSizeShift) + half, (bottom << CellSizeShift) + half, half * 1414 / 1000));
+        _footprints.Add(((left << CellSizeShift) + half, (bottom << CellSizeShift) + half, half * 1415 / 1000));
     }
 
     /// <summary>Levels the points under each marked footprint to the ground's height at its centre, in marking order.</summary>
