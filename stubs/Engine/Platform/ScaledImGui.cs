@@ -138,6 +138,7 @@ public sealed unsafe class ScaledImGui : IDisposable
         gl.UseProgram(_program);
         gl.UniformMatrix4(_projection, 1, false, (float*)&projection);
         gl.BindVertexArray(_vao);
+        gl.BindBuffer(BufferTargetARB.ArrayBuffer, _vbo);
         gl.ActiveTexture(TextureUnit.Texture0);
         for (var n = 0; n < data.CmdListsCount; n++)
         {
