@@ -67,6 +67,6 @@ internal sealed class DrapedLines(SimWorld world)
     {
         var foot = OnGround(x, y);
         into.Add(foot);
-        into.Add(foot + (WorldScale.ToRender(new Vec3i(0, 0, height)) - WorldScale.ToRender(Vec3i.Zero)));
+        into.Add(foot + new Vector3(0, WorldScale.DistanceToRender(height), 0));
     }
 }

@@ -2,6 +2,8 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using Brirator.Engine.Numerics;
 using Brirator.Engine.Render;
+using Brirator.Engine.Scene;
+using Brirator.Engine.Sim;
 using Brirator.Engine.World;
 using ImGuiNET;
 
@@ -80,6 +82,23 @@ internal sealed class MissionOverlay
 
     /// <summary>After the ground's heights changed.</summary>
     public void Redrape() => Rebuild();
+
+    /// <summary>The objects the selection stands for, to be drawn lit: the selected object, a selected group's members, or
+    /// a selected objective's subjects.</summary>
+    public void Highlight(HashSet<SimObject> highlight, SelectionState selection)
+    {
+        highlight.Clear();
+        IReadOnlyList<SceneObject> objects = selection.Current switch
+        {
+            ObjectSelection object_ => _index.ObjectOf(object_) is { } placed ? [placed] : [],
+            GroupSelection group => _index.MembersOf(group.Guid),
+            ObjectiveSelection objective when _index.Layout.Objectives.FirstOrDefault(found => found.Index == objective.Record) is { } record
+                => _index.SubjectObjects(record.Fields),
+            _ => [],
+        };
+        foreach (var placed in objects)
+            highlight.Add(placed.Object);
+    }
 
     public void Draw(WireframeRenderer wireframe, Camera camera, float aspect, EditorSettings settings, SelectionState highlight)
     {

@@ -13,9 +13,6 @@ namespace Brirator.Engine.Editor;
 /// </summary>
 internal sealed class ScenePicker
 {
-    /// <summary>Map units per render unit.</summary>
-    private const float RenderScale = 166.66667f;
-
     /// <summary>How far off the ray a waypoint may lie and still be hit, per unit along it: about ten pixels.</summary>
     private const float WaypointReach = 0.012f;
 
@@ -43,7 +40,7 @@ internal sealed class ScenePicker
         _pickables.Clear();
         foreach (var placed in objects.Where(_index.InScene))
         {
-            float radius = placed.Object.HitRadius / RenderScale;
+            float radius = placed.Object.HitRadius / WorldScale.UnitsPerRender;
             _pickables[placed] = new Pickable(placed, new Vector3(0, radius, 0), radius);
         }
     }
@@ -114,11 +111,11 @@ internal sealed class ScenePicker
         {
             var render = origin + direction * along;
             // Render (x, y, z) is map (x, -z, y) times the scale.
-            int x = (int)(render.X * RenderScale), y = (int)(-render.Z * RenderScale);
+            int x = (int)(render.X * WorldScale.UnitsPerRender), y = (int)(-render.Z * WorldScale.UnitsPerRender);
             at = new Vec3i(x, y, 0);
             if (x < 0 || y < 0 || x >= terrain.WorldWidth || y >= terrain.WorldHeight) return false;
             at = at with { Z = terrain.HeightAtWorld(x, y) };
-            return render.Y * RenderScale <= at.Z;
+            return render.Y * WorldScale.UnitsPerRender <= at.Z;
         }
 
         float before = 0;
