@@ -6,8 +6,9 @@ namespace DorbeVia.Core.Io.Transform.Msn;
 /// <summary>
 /// Reads and writes a mission file: its revision (an int), then rows 1 to 16, each a word giving
 /// its count and then its records, then row 17's objectives up to the end of the file. Row 5
-/// counts bytes, and a route (row 8) is five words and the waypoints its word 4 counts. Less than
-/// an objective's bytes after the last one is the BRIRATOR member, or else a truncated objective.
+/// counts bytes, and a route (row 8) is five words and the waypoints its word 4 counts. What
+/// follows the last whole objective is the BRIRATOR member where it spans all of it, or else a
+/// truncated objective.
 /// </summary>
 public class MissionFileTransformer : ByteTransformer<MissionFile>
 {
