@@ -6,8 +6,9 @@ namespace DorbeVia.Core.Io.Transform.Msn;
 /// <summary>
 /// Reads and writes a mission file: its revision (an int), then rows 1 to 16, each a word giving
 /// its count and then its records, then row 17's objectives up to the end of the file. Row 5
-/// counts bytes, and a route (row 8) is five words and the waypoints its word 4 counts. Less than
-/// an objective's bytes after the last one is the BRIRATOR member, or else a truncated objective.
+/// counts bytes, and a route (row 8) is five words and the waypoints its word 4 counts. What
+/// follows the last whole objective is the BRIRATOR member where it spans all of it, or else a
+/// truncated objective.
 /// </summary>
 public class MissionFileTransformer : ByteTransformer<MissionFile>
 {
@@ -23,7 +24,7 @@ public class MissionFileTransformer : ByteTransformer<MissionFile>
     private int _left;
 
     /// <summary>Null where the bytes end too soon for a row or a count is negative.</summary>
-    public override MissionFile Parse(byte[] inputArray)
+    public override MissionFile? Parse(byte[] inputArray)
     {
         SetBytes(inputArray);
         _left = inputArray.Length - 4;
@@ -94,7 +95,7 @@ public class MissionFileTransformer : ByteTransformer<MissionFile>
     public short[] Words(MapObject fields) => ToWords(fields);
 
     /// <summary>The next <paramref name="count"/> words, or null where fewer are left.</summary>
-    private short[] Take(int count)
+    private short[]? Take(int count)
     {
         if (count < 0 || (_left -= count * 2) < 0) return null;
         return IndexShortLEArray(count);
