@@ -6,8 +6,17 @@ public enum MissionSide : short
 {
     Human = 0,
     Cybrid = 1,
-    Player = Human,
-    Hostiles = Cybrid,
-    Side1 = Cybrid,
-    CivilWar = Cybrid,
+}
+
+/// <summary>The other names the engine's parts give the sides; not enum members, so a list of the sides
+/// holds each once.</summary>
+public static class MissionSideNames
+{
+    extension(MissionSide)
+    {
+        public static MissionSide Player => MissionSide.Human;
+        public static MissionSide Hostiles => MissionSide.Cybrid;
+        public static MissionSide Side1 => MissionSide.Cybrid;
+        public static MissionSide CivilWar => MissionSide.Cybrid;
+    }
 }
