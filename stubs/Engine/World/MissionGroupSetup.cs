@@ -6,5 +6,4 @@ namespace Brirator.Engine.World;
 /// <summary>Where a group forms up: the point as the mission gives it, the point its formation stands on
 /// (a pad's tile centre for a base that lays one), its heading (binary angle) and formation.</summary>
 public sealed record MissionGroupSetup(
-    MissionUnitKind Kind, Vec3i AuthoredPoint, Vec3i Point, MissionGroupPointSource PointSource,
-    int Heading, short FormationId, bool PaintsGround, BasePadLayout? Pad);
+    Vec3i AuthoredPoint, Vec3i Point, MissionGroupPointSource PointSource, int Heading, short FormationId, bool PaintsGround);

@@ -22,7 +22,7 @@ public static class MissionPlacementRules
         var facing = heading ?? (route.Count > 1 ? HeadingAlong(route[0], route[1]) : 0);
         var pad = PadLayout(kind, paintsGround, (short)formationId, bases);
         var stands = pad is null ? authored : new Vec3i(TileCentre(authored.X, pad.TileSize), TileCentre(authored.Y, pad.TileSize), authored.Z);
-        return new MissionGroupSetup(kind, authored, stands, source, facing, (short)formationId, paintsGround, pad);
+        return new MissionGroupSetup(authored, stands, source, facing, (short)formationId, paintsGround);
     }
 
     /// <summary>The pad a group lays: only a base group that paints the ground, with a formation that has one.</summary>
