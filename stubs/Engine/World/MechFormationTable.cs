@@ -27,7 +27,8 @@ public readonly record struct FormationOffset(int X, int Y, short HeadingNudge)
 
     internal static FormationOffset[] Row(string text) =>
         [.. text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(TableText.Numbers)
-            .Select(n => new FormationOffset(n[0], n[1], n.Length > 2 ? (short)n[2] : (short)0))];
+            .Select(n => n.Length >= 2 ? new FormationOffset(n[0], n[1], n.Length > 2 ? (short)n[2] : (short)0)
+                : throw new InvalidDataException($"Not a formation place: {text}"))];
 
     internal static FormationOffset? Of(FormationOffset[][] formations, int formation, int member) =>
         formation < 0 || formation >= formations.Length || member < 0 || member > formations[formation].Length ? null
