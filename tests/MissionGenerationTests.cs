@@ -1,0 +1,58 @@
+using DorbeVia.Core.Data.File.Msn;
+using DorbeVia.Core.Io.Transform.Common;
+using DorbeVia.Core.Io.Transform.Msn;
+
+namespace Tests;
+
+public partial class MissionGenerationTests
+{
+    private static MissionDocument NewDocument()
+    {
+        var (mission, text) = NewMission.Build(1, 2, false, 2000000, 2000000);
+        return new MissionDocument(mission, text, new MissionGeneration(new short[1000], new short?[10], () => _ => 0));
+    }
+
+    [Fact]
+    public void A_new_mission_generates_a_script_dat_with_its_points_groups_and_objectives()
+    {
+        var document = NewDocument();
+        var script = new ScriptDatTransformer().Parse(document.ScriptBytes);
+
+        Assert.Equal(document.Mission.Points.Select(p => (p.X, p.Y, p.Z)), script.Coordinates.Select(c => (c.X, c.Y, c.Z)));
+        var codec = new MissionFileTransformer();
+        Assert.Equal(codec.Words(document.Mission.Groups[0])[3..], Assert.Single(script.Groups).Words);
+        Assert.Equal(new short[] { 1, 0, 1, 0 }, Assert.Single(script.Objectives).Words[..4]);
+        Assert.Equal((short)2, script.ZoneIndex);
+    }
+
+    [Fact]
+    public void Undo_and_redo_put_an_edit_back_and_again()
+    {
+        var document = NewDocument();
+        var point = document.Mission.Points[1];
+        var before = (point.X, point.Y, point.Z);
+        var edit = document.Change(() => document.SetPoint(1, 10, 20, 30));
+
+        document.Undo(edit);
+        point = document.Mission.Points[1];
+        Assert.Equal(before, (point.X, point.Y, point.Z));
+        Assert.Equal(before.X, document.Script.Coordinates[1].X);
+        document.Redo(edit);
+        point = document.Mission.Points[1];
+        Assert.Equal((10, 20, 30), (point.X, point.Y, point.Z));
+        Assert.Equal(10, document.Script.Coordinates[1].X);
+    }
+
+    [Fact]
+    public void The_check_reports_a_trigger_with_no_target()
+    {
+        var document = NewDocument();
+        ActionEditing.Create(document, -1, out var trigger);
+        ActionEditing.SetType(document, trigger, 7);
+        document.SetField(MsnField.ActionTarget, trigger, -1);
+
+        var findings = MissionCheck.Run(document.Layout, document.Mission);
+
+        Assert.Contains(findings, f => f.Kind == MissionCheckKind.MissingTarget && f.Row == 10);
+    }
+}
