@@ -1,6 +1,7 @@
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform.Common;
 using DorbeVia.Core.Io.Transform.Msn;
+using DorbeVia.Core.Io.Transform.Msn14;
 
 namespace Tests;
 
@@ -23,6 +24,31 @@ public partial class MissionGenerationTests
         Assert.Equal(codec.Words(document.Mission.Groups[0])[3..], Assert.Single(script.Groups).Words);
         Assert.Equal(new short[] { 1, 0, 1, 0 }, Assert.Single(script.Objectives).Words[..4]);
         Assert.Equal((short)2, script.ZoneIndex);
+    }
+
+    [Fact]
+    public void Generation_leaves_out_a_record_whose_condition_fails_and_copies_what_a_table_picks()
+    {
+        var (mission, _) = NewMission.Build(1, 2, false, 2000000, 2000000);
+        // Flag 8 > 0 fails on clear flags; table 1 (key 5) rolls 0 of 2, which its range 2 (0 to 0) takes.
+        mission.Conditions =
+        [
+            new MissionCondition14 { GUID = 0, ConditionRef = -1, Type = 0, FlagIndexOrRangeLower = 8,
+                OperatorOrRangeUpperOrResult = TriggerConditions.GreaterThan },
+            new MissionCondition14 { GUID = 1, ConditionRef = -1, Type = 3, FlagIndexOrRangeLower = 5, ComparisonOperand = 2 },
+            new MissionCondition14 { GUID = 2, ConditionRef = 1, Type = 2 },
+        ];
+        mission.Points[0].ConditionRef = 0;
+        mission.Points = [.. mission.Points,
+            new MapPoint22 { GUID = -1, ConditionRef = 2, RandomTableKey = -1, X = 7, Y = 8, Z = 9 },
+            new MapPoint22 { GUID = 6, ConditionRef = -1, RandomTableKey = 5 }];
+
+        var generator = new MissionGeneration(new short[1000], new short?[10], () => _ => 0)
+            .Run(new MissionFileTransformer().Write(mission), null!);
+        var script = new ScriptDatTransformer().Parse(generator.WriteScriptDat());
+
+        Assert.Equal(mission.Points[1..6].Select(p => (p.X, p.Y, p.Z)).Append((7, 8, 9)),
+            script.Coordinates.Select(c => (c.X, c.Y, c.Z)));
     }
 
     [Fact]
