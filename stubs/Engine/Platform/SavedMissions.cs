@@ -35,7 +35,7 @@ public static class SavedMissions
             : null;
 
     /// <summary>Writes the mission and what goes with it, keeping a mission already saved under the name as
-    /// NAME.MSN.bak; a blank about or no zone of its own removes one saved before. Gives the paths written.</summary>
+    /// NAME.MSN.bak; a mission without text, a blank about or no zone of its own removes one saved before. Gives the paths written.</summary>
     public static IReadOnlyList<string> Write(string installRoot, string name, string language, byte[] msn, byte[]? txt,
         MissionAbout about, ZoneFiles? ownZone)
     {
@@ -51,7 +51,7 @@ public static class SavedMissions
         var mission = MissionPath(installRoot, name);
         if (File.Exists(mission)) File.Copy(mission, mission + ".bak", overwrite: true);
         Put(mission, msn);
-        if (txt is not null) Put(TextPath(installRoot, name, language), txt);
+        Put(TextPath(installRoot, name, language), txt);
         Put(InstallFolders.File(folder, name + MissionAbout.Extension), about.IsBlank ? null : about.Write());
         Put(InstallFolders.File(folder, name + ".DAT"), ownZone?.WriteHeader());
         Put(InstallFolders.File(folder, name + ".DBA"), ownZone?.WriteHeightmap());
