@@ -2,6 +2,7 @@
 // hand-off folder, with the zone it plays on: the zone's files beside the script when the mission has its own,
 // else the install's.
 using Brirator.Engine.Platform;
+using Brirator.Engine.Shell;
 using DorbeVia.Core.Data.File.Dat.Sim;
 using DorbeVia.Core.Data.File.Msn.Script;
 
@@ -12,7 +13,7 @@ public sealed record LoadedMission(ScriptDat Script, string Directory, ZoneFiles
 
 public static class MissionLoader
 {
-    /// <summary>Throws <see cref="FileNotFoundException"/> when the zone's files are missing and
+    /// <summary>Throws <see cref="MissingHandoffFileException"/> when the zone's files are missing and
     /// <see cref="InvalidDataException"/> when they do not read.</summary>
     public static LoadedMission Load(GameContent content, ScriptDat script, string scriptPath)
     {
@@ -23,7 +24,7 @@ public static class MissionLoader
             ? (File.ReadAllBytes(besideHeader), File.ReadAllBytes(besideHeightmap))
             : (content.Read("dat", header), content.Read("dba", heightmap));
         if (dat is null || dba is null)
-            throw new FileNotFoundException($"The install has no zone {script.ZoneIndex}.");
+            throw new MissingHandoffFileException($"Neither the hand-off folder nor the install has zone {script.ZoneIndex}'s {header} and {heightmap}.");
         var zone = ZoneFiles.Read(dat, dba, out var failure) ?? throw new InvalidDataException($"Zone {script.ZoneIndex}: {failure}");
         return new(script, directory, zone);
     }
