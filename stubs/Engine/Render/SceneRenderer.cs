@@ -1,5 +1,5 @@
 // Stands in for the engine's scene renderer (plain stand-in): clears to a sky colour and draws each visible item's
-// mesh in its vertex colours, the highlighted objects' brighter; no textures, fog, grid or discs.
+// mesh in its vertex colours, the highlighted objects' brighter; no textures, fog, ramps, distance bands, grid or discs.
 using System.Numerics;
 using Brirator.Engine.Gl;
 using Brirator.Engine.Sim;
@@ -18,6 +18,10 @@ public sealed unsafe class SceneRenderer(GL gl, bool editor) : IDisposable
     /// <summary>The objects drawn highlighted.</summary>
     public HashSet<SimObject> Highlight { get; } = [];
     public bool FogEnabled { get; set; }
+    public float[]? DistanceBands { get; set; }
+
+    public void SetShadeRamps(byte[]? shadeRamps) { }
+    public void SetPaletteRamp(byte[]? paletteRamp) { }
 
     public void Clear()
     {
