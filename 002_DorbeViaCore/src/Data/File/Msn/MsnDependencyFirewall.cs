@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DorbeVia.Core.Io.Transform.Common;
-using DorbeVia.Core.Io.Transform.Document;
-using DorbeVia.Vol;
 
 namespace DorbeVia.Core.Data.File.Msn;
 
@@ -152,7 +150,7 @@ public sealed record GroupDeleteCheck(
 	bool IsSquad,
 	MsnNamers Namers,
 	int Row,
-	IReadOnlyList<(short Participant, RosterDeleteCheck Check)> Members,
+	IReadOnlyList<(short Guid, RosterDeleteCheck Check)> Members,
 	IReadOnlyList<short> Kept)
 {
 	/// <summary>Whether deleting the whole group together leaves the mission intact.
