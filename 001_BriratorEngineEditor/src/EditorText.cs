@@ -1,5 +1,4 @@
 using System.Numerics;
-using DorbeVia.Help;
 using ImGuiNET;
 
 namespace Brirator.Engine.Editor;

@@ -1,7 +1,6 @@
 using DorbeVia.Core.Data.File.Dat.Sim;
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io;
-using DorbeVia.Help;
 using Brirator.Engine.Platform;
 using Brirator.Engine.Shell;
 

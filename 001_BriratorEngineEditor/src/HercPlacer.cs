@@ -1,6 +1,5 @@
 using System;
 using DorbeVia.Core.Data.File.Msn;
-using DorbeVia.Help;
 using Brirator.Engine.Numerics;
 using Brirator.Engine.Scene;
 using Brirator.Engine.World;

@@ -1,5 +1,3 @@
-using Brirator.Engine.Data.Data;
-using Brirator.Engine.Global;
 
 namespace Brirator.Engine.Editor;
 

@@ -1,5 +1,4 @@
 using DorbeVia.Core.Data.File.Msn;
-using DorbeVia.Help;
 using Brirator.Engine.Platform;
 using ImGuiNET;
 using System;

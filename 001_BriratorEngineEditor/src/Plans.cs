@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Silk.NET.Maths;
-using Brirator.Engine.Core;
 using Brirator.Engine.World;
 
 namespace Brirator.Engine.Editor;

@@ -1,5 +1,4 @@
 using DorbeVia.Core.Data.File.Msn;
-using DorbeVia.Core.Data.File.PlayerStatistics;
 using ImGuiNET;
 using System.Numerics;
 using Brirator.Engine.World;

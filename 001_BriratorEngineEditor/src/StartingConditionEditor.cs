@@ -1,6 +1,5 @@
 using System;
 using DorbeVia.Core.Data.File;
-using DorbeVia.Core.Data.File.Mdf;
 using DorbeVia.Core.Data.File.Msn;
 
 namespace Brirator.Engine.Editor;

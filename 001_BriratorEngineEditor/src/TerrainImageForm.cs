@@ -1,6 +1,5 @@
 using System;
 using DorbeVia.Core.Data.File.Dat.Sim;
-using DorbeVia.Help.Html;
 using Brirator.Engine.Gl;
 using Brirator.Engine.Platform;
 using ImGuiNET;

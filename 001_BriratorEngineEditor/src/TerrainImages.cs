@@ -1,6 +1,5 @@
 using System.Linq;
 using DorbeVia.Core.Data.File.Dat.Sim;
-using DorbeVia.Help.Html;
 using Brirator.Engine.Platform;
 using System;
 using System.IO;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DorbeVia.Core.Data.File.Msn;
-using Brirator.Engine.App;
 using Brirator.Engine.Content;
 using Brirator.Engine.Scene;
 using Brirator.Engine.World;

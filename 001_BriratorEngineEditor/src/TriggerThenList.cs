@@ -533,7 +533,7 @@ internal sealed class TriggerThenList
 
 	/// <summary>The number of campaign variables a trigger sets.</summary>
 	private int Posts(short guid) =>
-		ActionEditing.CounterPairs(Source, guid).Count(pair => pair.Variable >= 0);
+		ActionEditing.CounterPairs(Source, guid).Count(pair => pair.Counter >= 0);
 
 	private static string NotInFile(int training) =>
 		"(a line not in str\\" + TriggerMessages.FileName(training) + ")";

@@ -373,7 +373,7 @@ public static class ActionEditing
     /// A trigger's ten campaign variable changes, in slot order, (-1, -1) for
     /// an empty slot.
     /// </summary>
-    public static (short Variable, short Op)[] CounterPairs(MissionDocument document, short action)
+    public static (short Counter, short Op)[] CounterPairs(MissionDocument document, short action)
     {
         var pairs = Fields(document, action).CounterPairs;
         // The pairs are flat, a counter followed by its operation. Slot 3 reads words 6 and 7.
