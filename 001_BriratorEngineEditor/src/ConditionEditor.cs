@@ -154,8 +154,8 @@ internal sealed class ConditionEditor
                 {
                     // The record's index points into the conditions list, so the GUID to link is
                     // read from there.
-                    short guid = Conditions.Records(source)[record.Index].GUID;
-                    uses.Add(new("Condition " + guid, new ConditionSelection(guid)));
+                    short listed = Conditions.Records(source)[record.Index].GUID;
+                    uses.Add(new("Condition " + listed, new ConditionSelection(listed)));
                     continue;
                 }
                 // Only the mission's own text package gets a line here. Every other text set falls

@@ -141,10 +141,10 @@ internal sealed class FlyerPlacer
     /// </summary>
     public SceneObject? Ghost(int typeIndex, MissionSide side)
         => _names[typeIndex] is not { } named ? null : _scene.CreateObject(new MissionPlacement(MissionUnitKind.Flyer, typeIndex, named,
-            Group: -1, Slot: -1, Position: Vec3i.Zero, Turn: 0,
-            Machinery: System.Array.Empty<short>(), MapParts: System.Array.Empty<short>(),
-            MapBody: false, CrossedOn: -1, Team: side, Tag: 0, Marked: false,
-            Cells: null, TargetWorld: null, DeployAt: -1, UrgentAt: -1, Health: 100,
+            Group: -1, Slot: -1, Position: Vec3i.Zero, Heading: 0,
+            WeaponRefs: System.Array.Empty<short>(), WeaponSecondary: System.Array.Empty<short>(),
+            Squad: false, CrossedOn: -1, Side: side, AiCruiseSpeed: 0, AiRadarActive: false,
+            FormationOffset: null, FlyerFormationOffset: null, DeployAt: -1, UrgentAt: -1, StartingCondition: 100,
             OutOfActionReport.None, null, null));
 
     /// <summary>
