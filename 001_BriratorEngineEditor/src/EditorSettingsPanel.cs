@@ -19,6 +19,7 @@ internal sealed class EditorSettingsPanel(EditorSettings settings)
         ImGui.SetNextWindowPos(ImGui.GetMainViewport().GetCenter(), ImGuiCond.Appearing, new Vector2(0.5f, 0.5f));
         if (ImGui.Begin("Editor Settings", ref _open, ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.AlwaysAutoResize))
         {
+            ImGui.AlignTextToFramePadding();
             ImGui.TextUnformatted("Cybrid Loadouts:");
             foreach (var choice in Enum.GetValues<CybridLoadouts>())
             {
