@@ -16,7 +16,7 @@ internal sealed class EditorSettings
         Converters = { new JsonStringEnumConverter() },
     };
 
-    public static string FilePath => UserConfig.PathOf("editor-settings.json");
+    private static string FilePath => UserConfig.PathOf("editor-settings.json");
 
     public bool RenderFog { get; set; } = true;
     public bool ShowGrid { get; set; }

@@ -24,7 +24,7 @@ internal sealed class MissionOverlay
     private static readonly Vector3 PadColor = new(0.55f, 0.9f, 0.45f);
 
     /// <summary>A waypoint's post, in world units.</summary>
-    public const int PostHeight = 3000;
+    private const int PostHeight = 3000;
 
     private readonly MissionIndex _index;
     private readonly DrapedLines _drape;
