@@ -32,6 +32,7 @@ public sealed unsafe class ScaledImGui : IDisposable
         BoldFont = Font(boldFontPath, FontSize);
         RadialFont = Font(boldFontPath ?? fontPath, HeadingSize);
 
+        window.FocusChanged += io.AddFocusEvent;
         foreach (var keyboard in input.Keyboards)
         {
             keyboard.KeyDown += (_, key, _) => KeyEvent(io, key, true);
