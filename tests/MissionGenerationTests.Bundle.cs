@@ -13,7 +13,9 @@ public partial class MissionGenerationTests
         var bundle = MissionBundle.Read(bytes, [".ENG"], out var failure);
 
         Assert.Null(failure);
-        Assert.Equal(("WALK", new byte[] { 1, 2, 3 }, new byte[] { 4, 5 }, about), (bundle!.Name, bundle.Msn, bundle.Text(".eng"), bundle.About));
+        Assert.Equal(("WALK", about), (bundle!.Name, bundle.About));
+        Assert.Equal([1, 2, 3], bundle.Msn);
+        Assert.Equal([4, 5], bundle.Text(".eng"));
     }
 
     [Fact]
