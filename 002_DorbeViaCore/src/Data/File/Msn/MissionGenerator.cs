@@ -52,7 +52,7 @@ public sealed class MissionGenerator
     /// <param name="flags">The campaign's 1000 flags.</param>
     /// <param name="clears">Takes the flags the settings patches that hold clear, slot by slot.</param>
     /// <param name="roll">Gives a roll below the bound it is passed.</param>
-    public static MissionGenerator Load(byte[] msn, byte[] text, short[] flags, short[] clears, Func<short, int> roll)
+    public static MissionGenerator Load(byte[] msn, byte[]? text, short[] flags, short[] clears, Func<short, int> roll)
     {
         var generator = new MissionGenerator(
             new MissionFileTransformer().Parse(msn) ?? throw new InvalidDataException("Not a mission file."),
