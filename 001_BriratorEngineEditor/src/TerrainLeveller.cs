@@ -74,7 +74,7 @@ internal sealed class TerrainLeveller
     /// </summary>
     public void Invalidate() => _forced = true;
 
-    /// <summary>Raised with the range the terrain mesh rebuild reports after a <see cref="Relevel"/>
+    /// <summary>Raised with the first vertex and the count the terrain mesh rebuild reports after a <see cref="Relevel"/>
     /// changed the ground.</summary>
     public event Action<int, int>? Changed;
 
@@ -190,7 +190,7 @@ internal sealed class TerrainLeveller
             terrainModels.TerrainMesh, _terrain, terrainModels.TerrainBank, terrainModels.TerrainShading,
             dirtyMinX, dirtyMinY, dirtyMaxX, dirtyMaxY);
         // Raised only when some cell changed, since an unchanged ground returns before this.
-        Changed?.Invoke(first, next);
+        Changed?.Invoke(first, next - first);
     }
 
     /// <summary>
