@@ -99,11 +99,11 @@ public class FileTransformerTests
     public void HercsStart_reads_bays_and_fitted_weapons()
     {
         var bytes = Le((short)1, (short)3, (short)12, (short)100, (short)0, (short)1,
-            (short)0, (short)22, (short)90, (short)4);
+            (short)2, (short)22, (short)90, (short)4);
         var hercs = new HercsStartTransformer().Parse(bytes);
         var entry = Assert.Single(hercs.Data);
         Assert.Equal((3, 12), (entry.BayId, entry.Herc.HercId));
-        Assert.Equal((22, 90, 4), (entry.Herc.Hardpoints[0].WeaponId, entry.Herc.Hardpoints[0].Condition, entry.Herc.Hardpoints[0].Guidance.Id));
+        Assert.Equal((22, 90, 4), (entry.Herc.Hardpoints[2].WeaponId, entry.Herc.Hardpoints[2].Condition, entry.Herc.Hardpoints[2].Guidance.Id));
         Assert.Equal(bytes, new HercsStartTransformer().Write(hercs));
     }
 

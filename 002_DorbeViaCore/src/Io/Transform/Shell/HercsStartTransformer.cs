@@ -54,9 +54,8 @@ public class HercsStartTransformer : ByteTransformer<Hercs> {
             Emit(WriteShortLE(entry.Herc.BuildPercent));
             Emit(WriteShortLE(entry.Herc.BuildMissionsLeft));
             Emit(WriteShortLE((short)entry.Herc.Hardpoints.Count));
-            for (var j = 0; j < entry.Herc.Hardpoints.Count; j++) {
-                var weapons = entry.Herc.Hardpoints.GetValueOrDefault((short)j);
-                Emit(WriteShortLE((short)j));
+            foreach (var (id, weapons) in entry.Herc.Hardpoints) {
+                Emit(WriteShortLE(id));
                 Emit(WriteShortLE(weapons.WeaponId));
                 Emit(WriteShortLE(weapons.Condition));
                 // Guidance is written as its id, the same short that MissileType.GetById reads in
