@@ -1,14 +1,17 @@
 using Brirator.Engine.Editor;
+using Brirator.Engine.Scene;
 using Brirator.Engine.World;
 
 namespace Tests;
 
 public class EditorPlacementTests
 {
+    internal static SceneObject Player(EditorMission mission) => mission.Index.Objects.First(o => mission.Index.Planned(o)!.Squad);
+
     /// <summary>Adds as the Toolbox's drop does, beside the player's HERC, and gives the new object's group.</summary>
     internal static short Placed(EditorMission mission, Func<EditorMission, int, int, string?> add)
     {
-        var at = mission.Index.Objects[0].Object.Position;
+        var at = Player(mission).Object.Position;
         Assert.Null(add(mission, at.X + 2000, at.Y + 2000));
         var selected = (ObjectSelection)mission.Selection.Current!;
         return mission.Index.GroupOf(mission.Index.ObjectOf(selected)!)!.Guid;
@@ -19,7 +22,7 @@ public class EditorPlacementTests
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
-        var at = mission.Index.Objects[0].Object.Position;
+        var at = Player(mission).Object.Position;
         var group = Placed(mission, (m, x, y) => m.Hercs.Add(1, MissionSide.Cybrid, x, y));
         var herc = Assert.Single(mission.Index.MembersOf(group));
         Assert.Equal((12, 1), (mission.Index.KeyOf(herc)!.Value.Row, mission.Index.Planned(herc)!.TypeIndex));
@@ -91,7 +94,7 @@ public class EditorPlacementTests
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
         var group = Placed(mission, (m, x, y) => m.Placer.Add(0, MissionSide.Human, x, y));
-        var at = mission.Index.Objects[0].Object.Position;
+        var at = Player(mission).Object.Position;
         Assert.Null(mission.Placer.Add(0, MissionSide.Human, at.X - 3000, at.Y, group));
         var joined = mission.Index.MembersOf(group);
         Assert.Equal(2, joined.Count);
