@@ -175,7 +175,7 @@ public class EditorSessionTests
     }
 
     [Fact]
-    public void Top_down_looks_straight_down_and_leaving_it_flies_on_from_where_it_was()
+    public void Top_down_looks_straight_down_framing_backs_off_to_fit_and_leaving_top_down_flies_on_from_where_it_was()
     {
         var camera = new EditorCamera();
         camera.ResetTo(new Brirator.Engine.Numerics.Vec3i(100, 200, 300), 0);
@@ -183,7 +183,31 @@ public class EditorSessionTests
         var view = new Brirator.Engine.Render.Camera();
         camera.ApplyTo(view);
         Assert.Equal((5000, 4000, 9000, -MathF.PI / 2), (view.Position.X, view.Position.Y, view.Position.Z, view.Pitch));
+        camera.Frame(new(1000, 1000, 0), 500, MathF.PI / 3, 800);
+        Assert.Equal(new System.Numerics.Vector3(1000, 1000, 800), camera.WorldPosition);
         camera.LeaveTopDown();
         Assert.Equal(new System.Numerics.Vector3(100, 200, 300), camera.WorldPosition);
+        camera.Frame(new(1000, 1000, 0), 200, MathF.PI / 3, 800);
+        Assert.Equal(400, System.Numerics.Vector3.Distance(camera.WorldPosition, new(1000, 1000, 0)), 0.01f);
+    }
+
+    [Fact]
+    public void Editor_settings_come_back_as_saved_and_an_unreadable_file_gives_the_defaults()
+    {
+        using var fixture = new EditorFixture();
+        var home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", fixture.Install);
+        try
+        {
+            new EditorSettings { ShowGrid = true, WaitingGroups = WaitingGroupDisplay.Hidden, LastMission = "ALPHA.MSN" }.Save();
+            var loaded = EditorSettings.Load();
+            Assert.Equal((true, WaitingGroupDisplay.Hidden, "ALPHA.MSN"), (loaded.ShowGrid, loaded.WaitingGroups, loaded.LastMission));
+            File.WriteAllText(Path.Combine(fixture.Install, "Brirator", "editor-settings.json"), "{");
+            Assert.Null(EditorSettings.Load().LastMission);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        }
     }
 }
