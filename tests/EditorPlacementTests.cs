@@ -28,6 +28,7 @@ public class EditorPlacementTests
         Assert.Equal((12, 1), (mission.Index.KeyOf(herc)!.Value.Row, mission.Index.Planned(herc)!.TypeIndex));
         Assert.Equal((at.X + 2000, at.Y + 2000), (herc.Object.Position.X, herc.Object.Position.Y));
         Assert.Equal(MissionSide.Cybrid, mission.Index.Group(group)!.Side);
+        Assert.Single(mission.Index.Group(group)!.Orders, order => order != -1);
         Assert.True(mission.History.CanUndo);
     }
 
@@ -36,8 +37,7 @@ public class EditorPlacementTests
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
-        string? refusal;
-        while ((refusal = mission.Hercs.Add(0, MissionSide.Cybrid, 3000, 3000)) == null) { }
+        var refusal = Enumerable.Range(0, 100).Select(_ => mission.Hercs.Add(0, MissionSide.Cybrid, 3000, 3000)).ToList()[^1];
         Assert.Equal("At maximum HERC limit (100).", refusal);
         Assert.Equal(100, DorbeVia.Core.Data.File.Msn.RosterLimits.Slots(mission.Source.Layout, 12));
         Assert.Equal(refusal, mission.Hercs.WhyNoAdd);
