@@ -1,0 +1,150 @@
+using Brirator.Engine.Editor;
+using Brirator.Engine.Numerics;
+using DorbeVia.Core.Data.File.Msn;
+
+namespace Tests;
+
+internal static class TriggerJobs
+{
+    public static short Area(this EditorMission mission, int at)
+    {
+        Assert.Null(mission.Areas.CreateBox(new Vec3i(at, at, 0), new Vec3i(at + 50, at + 50, 0)));
+        return ((AreaSelection)mission.Selection.Current!).Guid;
+    }
+
+    public static short Trigger(this EditorMission mission, short area = -1)
+    {
+        mission.Actions.RequestCreate(area);
+        mission.Actions.RunRequest();
+        return ((ActionSelection)mission.Selection.Current!).Guid;
+    }
+
+    public static string? Run(this ActionEditor actions, Action request)
+    {
+        request();
+        actions.RunRequest();
+        return actions.Failure;
+    }
+
+    public static string? Run(this TimerEditor timers, Action request)
+    {
+        request();
+        timers.RunRequest();
+        return timers.Failure;
+    }
+}
+
+public class EditorTriggerTests
+{
+    [Fact]
+    public void A_new_trigger_tests_the_area_it_was_made_from_and_is_selected()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var area = mission.Area(100);
+        var trigger = mission.Trigger(area);
+        Assert.Equal([area, -1, -1, -1], ActionEditing.Areas(mission.Source, trigger));
+        mission.History.Undo();
+        Assert.Null(mission.Source.Layout.Entry(10, trigger));
+    }
+
+    [Fact]
+    public void Who_fires_it_is_written_and_a_missing_target_is_refused()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var trigger = mission.Trigger();
+        Assert.Null(mission.Actions.Run(() => mission.Actions.RequestType(trigger, 3)));
+        Assert.Equal(3, ActionEditing.Fields(mission.Source, trigger).Type);
+        Assert.NotNull(mission.Actions.Run(() => mission.Actions.RequestTarget(trigger, 999)));
+    }
+
+    [Fact]
+    public void A_trigger_tests_four_areas_at_most_and_each_once()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var areas = Enumerable.Range(1, 5).Select(at => mission.Area(at * 100)).ToArray();
+        var trigger = mission.Trigger(areas[0]);
+        var actions = mission.Actions;
+        Assert.Equal("It tests that area already.", actions.Run(() => actions.RequestAddArea(trigger, areas[0])));
+        foreach (var area in areas[1..4]) Assert.Null(actions.Run(() => actions.RequestAddArea(trigger, area)));
+        Assert.Equal("It already tests 4 areas, the most it can hold.",
+            actions.Run(() => actions.RequestAddArea(trigger, areas[4])));
+        Assert.Equal("It tests that area already.", actions.Run(() => actions.RequestArea(trigger, 0, areas[1])));
+        Assert.Null(actions.Run(() => actions.RequestRemoveArea(trigger, 0)));
+        Assert.Equal([areas[1], areas[2], areas[3], -1], ActionEditing.Areas(mission.Source, trigger));
+    }
+
+    [Fact]
+    public void Campaign_variable_changes_stop_at_ten()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var trigger = mission.Trigger();
+        var actions = mission.Actions;
+        for (int i = 0; i < 10; i++) Assert.Null(actions.Run(() => actions.RequestAddPair(trigger)));
+        Assert.Equal("It already lists 10 campaign variable changes, the most it can hold.",
+            actions.Run(() => actions.RequestAddPair(trigger)));
+    }
+
+    [Fact]
+    public void It_brings_in_a_group_but_not_the_squad_and_the_group_blocks_its_delete()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var trigger = mission.Trigger();
+        var actions = mission.Actions;
+        var squad = SquadRoster.Squad(mission.Source);
+        Assert.Equal("The player's squad is in the mission from the start.", actions.WhyNoFollow(new BringsInGroup(squad)));
+        Assert.Null(mission.Hercs.Add(0, Brirator.Engine.World.MissionSide.Cybrid, 300, 300));
+        var group = mission.Source.Layout.Entries<MissionGroup164>().Select(e => e.Guid).Single(g => g != squad);
+        Assert.Null(actions.Run(() => actions.RequestFollow(trigger, new BringsInGroup(group))));
+        Assert.Equal([group], actions.BlockersOf(trigger).Groups);
+    }
+
+    [Fact]
+    public void A_trigger_starting_a_countdown_cannot_be_deleted_until_it_is_removed()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var trigger = mission.Trigger();
+        var actions = mission.Actions;
+        Assert.Null(actions.Run(() => actions.RequestNewCountdown(trigger)));
+        var countdown = Assert.Single(actions.BlockersOf(trigger).Countdowns);
+        Assert.Equal("Something references it; its view says what.", actions.Run(() => actions.RequestDelete(trigger)));
+        Assert.Null(actions.Run(() => actions.RequestRemoveCountdown(trigger, countdown)));
+        Assert.Single(mission.Source.Layout.Entries<MissionAction82>());
+        Assert.Null(actions.Run(() => actions.RequestDelete(trigger)));
+        Assert.Null(mission.Source.Layout.Entry(10, trigger));
+    }
+
+    [Fact]
+    public void A_countdown_fires_ten_triggers_at_most_and_takes_its_delay()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var timers = mission.Timers;
+        Assert.Null(timers.Run(timers.RequestCreate));
+        var countdown = ((TimerSelection)mission.Selection.Current!).Guid;
+        Assert.Null(timers.Run(() => timers.RequestDelay(countdown, 90)));
+        Assert.Equal(90, TimerEditing.Fields(mission.Source, countdown).Delay);
+        for (int i = 0; i < 10; i++) Assert.Null(timers.Run(() => timers.RequestNewFired(countdown)));
+        Assert.Equal("It already fires 10 triggers, the most it can hold.", timers.WhyNoAddFired(countdown));
+        Assert.Equal("It already fires 10 triggers, the most it can hold.",
+            timers.Run(() => timers.RequestAddFired(countdown, mission.Trigger())));
+    }
+
+    [Fact]
+    public void A_deleted_countdown_is_gone_and_a_second_delete_is_refused()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var timers = mission.Timers;
+        timers.Run(timers.RequestCreate);
+        var countdown = ((TimerSelection)mission.Selection.Current!).Guid;
+        Assert.Null(timers.Run(() => timers.RequestDelete(countdown)));
+        Assert.Null(mission.Source.Layout.Entry(11, countdown));
+        Assert.Equal("That countdown is not in the mission.", timers.Run(() => timers.RequestDelete(countdown)));
+    }
+}
