@@ -100,4 +100,22 @@ public class EditorTerrainTests
         sculptor.Update(true);
         Assert.False(sculptor.Active);
     }
+
+    [Fact]
+    public void Unused_positions_are_removed_at_once_unless_the_play_area_would_shrink()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var unused = mission.UnusedPoints;
+        int count = unused.Count;
+        unused.Request();
+        unused.RunRequest();
+        Assert.Equal(count, unused.Count);
+        Assert.Null(mission.Areas.CreateBox(new Vec3i(1, 1, 0), new Vec3i(2_000_000, 2_000_000, 0)));
+        unused.Request();
+        unused.RunRequest();
+        Assert.Equal(0, unused.Count);
+        mission.History.Undo();
+        Assert.Equal(count, unused.Count);
+    }
 }

@@ -49,14 +49,20 @@ public class EditorTriggerTests
     }
 
     [Fact]
-    public void Who_fires_it_is_written_and_a_missing_target_is_refused()
+    public void Who_fires_it_is_written_and_needs_a_target_in_the_mission()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
         var trigger = mission.Trigger();
-        Assert.Null(mission.Actions.Run(() => mission.Actions.RequestType(trigger, 3)));
-        Assert.Equal(3, ActionEditing.Fields(mission.Source, trigger).Type);
-        Assert.NotNull(mission.Actions.Run(() => mission.Actions.RequestTarget(trigger, 999)));
+        var actions = mission.Actions;
+        Assert.Equal("The mission has no flyer to be its target.", actions.WhyNoType(trigger, 8));
+        Assert.Equal("Only a trigger tested on a particular HERC, flyer, structure or group has a target.",
+            actions.Run(() => actions.RequestTarget(trigger, 0)));
+        var herc = mission.Source.Layout.Entries<MechRosterEntry144>().First().Guid;
+        Assert.Null(actions.Run(() => actions.RequestType(trigger, 7)));
+        Assert.Null(actions.Run(() => actions.RequestTarget(trigger, herc)));
+        Assert.Equal(herc, ActionEditing.Fields(mission.Source, trigger).TargetRef);
+        Assert.Equal("That target is not in the mission.", actions.Run(() => actions.RequestTarget(trigger, 999)));
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using Brirator.Engine.Numerics;
 namespace Brirator.Engine.World;
 
 /// <summary>The play area: the bounds, inclusive, of every point a mission holds.</summary>
-public sealed class MissionBox
+public sealed record MissionBox
 {
     public bool IsEmpty { get; private init; }
     public int MinX { get; private init; }
