@@ -62,6 +62,7 @@ public class EditorConditionTests
         Present(mission, herc, new PresenceRule([], ChanceClause.OfPercent(50)));
         var draw = ConditionEditing.Draws(mission.Source).Single();
         var conditions = mission.Conditions;
+        Assert.StartsWith("A bound is 1 to 32767.", Run(conditions, () => conditions.RequestBound(draw, 0)));
         Assert.Null(Run(conditions, () => conditions.RequestCreateRange(draw)));
         var range = ((ConditionSelection)mission.Selection.Current!).Guid;
         Assert.Equal($"Condition {range} is not a draw.", Run(conditions, () => conditions.RequestCreateRange(range)));

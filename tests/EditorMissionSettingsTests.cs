@@ -42,6 +42,19 @@ public class EditorMissionSettingsTests
     }
 
     [Fact]
+    public void A_win_condition_is_refused_when_its_three_lines_would_pass_50()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var texts = mission.Texts;
+        while (texts.LineCount < 48)
+            Assert.Null(Run(texts, () => texts.RequestAdd(texts.WhyNoAdd(MissionTextList.Briefing) is null
+                ? MissionTextList.Briefing : MissionTextList.IntelReport)));
+        Assert.Equal("The mission's text would run to 51 lines; the simulator reads only the first 50.",
+            Run(mission.Objectives, () => mission.Objectives.RequestCreate(SquadGroup(mission))));
+    }
+
+    [Fact]
     public void A_flyer_is_no_subject_and_a_truncated_file_refuses_objective_edits()
     {
         using var fixture = new EditorFixture();

@@ -126,6 +126,25 @@ public class EditorTriggerTests
     }
 
     [Fact]
+    public void Removing_a_countdown_takes_its_own_trigger_and_puts_the_group_it_brought_in_back_at_the_start()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var trigger = mission.Trigger();
+        var actions = mission.Actions;
+        actions.Run(() => actions.RequestNewCountdown(trigger));
+        var countdown = actions.BlockersOf(trigger).Countdowns.Single();
+        var own = TimerEditing.Fired(mission.Source, countdown)[0];
+        mission.Hercs.Add(0, Brirator.Engine.World.MissionSide.Cybrid, 300, 300);
+        var group = mission.Source.Layout.Entries<MissionGroup164>().Last().Guid;
+        Assert.Null(actions.Run(() => actions.RequestFollow(own, new BringsInGroup(group))));
+        Assert.Equal([group], DelayedActions.Removal(mission.Source, countdown).Groups);
+        Assert.Null(actions.Run(() => actions.RequestRemoveCountdown(trigger, countdown)));
+        Assert.Null(mission.Source.Layout.Entry(10, own));
+        Assert.Equal(-1, mission.Source.Layout.Entry<MissionGroup164>(group)!.Fields.DeploymentActionRef);
+    }
+
+    [Fact]
     public void A_countdown_fires_ten_triggers_at_most_and_takes_its_delay()
     {
         using var fixture = new EditorFixture();
@@ -135,10 +154,17 @@ public class EditorTriggerTests
         var countdown = ((TimerSelection)mission.Selection.Current!).Guid;
         Assert.Null(timers.Run(() => timers.RequestDelay(countdown, 90)));
         Assert.Equal(90, TimerEditing.Fields(mission.Source, countdown).Delay);
+        var start = mission.Trigger();
+        Assert.Null(timers.Run(() => timers.RequestStart(countdown, start)));
+        Assert.Equal(start, TimerEditing.Start(mission.Source, countdown));
         for (int i = 0; i < 10; i++) Assert.Null(timers.Run(() => timers.RequestNewFired(countdown)));
         Assert.Equal("It already fires 10 triggers, the most it can hold.", timers.WhyNoAddFired(countdown));
         Assert.Equal("It already fires 10 triggers, the most it can hold.",
-            timers.Run(() => timers.RequestAddFired(countdown, mission.Trigger())));
+            timers.Run(() => timers.RequestAddFired(countdown, start)));
+        var second = TimerEditing.Fired(mission.Source, countdown)[1];
+        Assert.Null(timers.Run(() => timers.RequestRemoveFired(countdown, 0)));
+        Assert.Equal(second, TimerEditing.Fired(mission.Source, countdown)[0]);
+        Assert.Equal(-1, TimerEditing.Fired(mission.Source, countdown)[9]);
     }
 
     [Fact]
