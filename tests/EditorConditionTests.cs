@@ -109,12 +109,14 @@ public class EditorConditionTests
     }
 
     [Fact]
-    public void A_squad_hercs_random_table_is_not_set_here()
+    public void A_squad_hercs_random_table_and_presence_are_not_set_here()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
         var squad = mission.Source.Layout.Entries<MechRosterEntry144>().First();
         Assert.Equal("A squad HERC's random table is not set here.", mission.TableEditor.WhyNoTables(12, squad.Guid));
+        Assert.Equal("The squad is built from group 0's members, so its presence is not set here.",
+            Present(mission, PresenceTarget.Of(12, squad.Guid), new PresenceRule([], ChanceClause.OfPercent(50))));
     }
 
     [Fact]

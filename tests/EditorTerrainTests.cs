@@ -102,6 +102,25 @@ public class EditorTerrainTests
     }
 
     [Fact]
+    public void Shift_click_picks_up_the_elevation_and_the_brush_steps_by_halves_below_one_cell()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var sculptor = mission.Sculptor;
+        var terrain = mission.Scene.World.Terrain;
+        var ground = new Vec3i(100 * (int)terrain.CellSize, 100 * (int)terrain.CellSize, 0);
+        sculptor.Update(true);
+        sculptor.Tool = SculptTool.SetHeight;
+        sculptor.Press(ground, true);
+        Assert.Equal(terrain.LoadedHeightAt(100, 100), sculptor.Elevation);
+        Assert.False(sculptor.Asking);
+        sculptor.Grow(-10);
+        Assert.Equal(TerrainSculptor.MinRadius, sculptor.Radius);
+        sculptor.Grow(2);
+        Assert.Equal(2f, sculptor.Radius);
+    }
+
+    [Fact]
     public void Unused_positions_are_removed_at_once_unless_the_play_area_would_shrink()
     {
         using var fixture = new EditorFixture();
