@@ -34,6 +34,7 @@ public class EditorMissionSettingsTests
         Assert.Equal(lines + 3, mission.Texts.LineCount);
         Assert.Null(Run(objectives, () => objectives.RequestText(record, 0, "Hold the line")));
         Assert.Equal("Hold the line", objectives.FailureLines(record)[0]);
+        Assert.Equal("It has a failure text.", objectives.WhyNoGiveText(record));
         Assert.Null(Run(objectives, () => objectives.RequestAddPair(record)));
         Assert.Equal(1, ObjectiveEditing.FilledPairs(ObjectiveEditing.Record(mission.Source, record)));
         Assert.Null(Run(objectives, () => objectives.RequestDelete(record)));
