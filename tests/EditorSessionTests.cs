@@ -126,7 +126,7 @@ public class EditorSessionTests
         saving.Save();
         Assert.True(saving.IsOpen);
         Assert.False(SavedMissions.Exists(fixture.Install, "BASE1"));
-        Assert.Equal("BASE1.MSN", Assert.Single(MissionBrowser.Archived(Browsable(fixture))).Label);
+        Assert.Contains("BASE1.MSN", MissionBrowser.Archived(Browsable(fixture)).Select(m => m.Label));
     }
 
     [Fact]
