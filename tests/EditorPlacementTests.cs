@@ -120,12 +120,15 @@ public class EditorPlacementTests
     }
 
     [Fact]
-    public void A_base_whose_structures_the_install_lacks_is_refused()
+    public void A_ready_made_base_lays_its_structures_as_one_group_in_one_undo_step()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
-        Assert.Equal("The install has no structure type 31.", mission.Placer.AddBase(BaseTemplates.All[0], MissionSide.Human, 3000, 3000));
+        var at = Player(mission).Object.Position;
+        var template = BaseTemplates.All[0];
+        Assert.Null(mission.Placer.AddBase(template, MissionSide.Human, at.X + 20000, at.Y));
+        Assert.Equal(template.Types.Count, mission.Source.Layout.Entries(14).Count());
+        mission.History.Undo();
         Assert.Empty(mission.Source.Layout.Entries(14));
-        Assert.False(mission.History.CanUndo);
     }
 }
