@@ -1,0 +1,26 @@
+using Brirator.Engine.Editor;
+using Brirator.Engine.World;
+
+namespace Tests;
+
+/// <summary>Set-ups several property, group and route tests share, made through the Toolbox and Properties editors.</summary>
+internal static class EditorMissionSteps
+{
+    /// <summary>A Cybrid HERC of a chassis in a group of its own, as the Toolbox drops one; its guid.</summary>
+    public static short AddHerc(this EditorMission mission, int chassis = 0, int x = 2000, int y = 2000)
+    {
+        Assert.Null(mission.Hercs.Add(chassis, MissionSide.Cybrid, x, y));
+        return ((ObjectSelection)mission.Selection.Current!).Guid;
+    }
+
+    public static short GroupOf(this EditorMission mission, short herc) =>
+        mission.Index.Plan.Object(new ObjectKey(12, herc))!.Group;
+
+    /// <summary>A new trigger, as "New trigger" makes one; its guid.</summary>
+    public static short NewTrigger(this EditorMission mission, short area = -1)
+    {
+        mission.Actions.RequestCreate(area);
+        mission.Actions.RunRequest();
+        return ((ActionSelection)mission.Selection.Current!).Guid;
+    }
+}
