@@ -42,8 +42,8 @@ public class EditorGroupTests
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
-        Assert.Null(mission.Placer.Add(0, MissionSide.Human, 3000, 3000));
-        var group = mission.Index.Plan.Object(new ObjectKey(14, ((ObjectSelection)mission.Selection.Current!).Guid))!.Group;
+        var structure = mission.AddStructure();
+        var group = mission.Index.Plan.Object(new ObjectKey(14, structure))!.Group;
         Assert.Equal("Its formation has no pad to lay.", mission.Pads.WhyFixed(group));
         mission.Formations.Request(group, 5);
         mission.Formations.RunRequest();

@@ -13,6 +13,13 @@ internal static class EditorMissionSteps
         return ((ObjectSelection)mission.Selection.Current!).Guid;
     }
 
+    /// <summary>A structure of type 0 in a group of its own; its guid.</summary>
+    public static short AddStructure(this EditorMission mission)
+    {
+        Assert.Null(mission.Placer.Add(0, MissionSide.Human, 3000, 3000));
+        return ((ObjectSelection)mission.Selection.Current!).Guid;
+    }
+
     public static short GroupOf(this EditorMission mission, short herc) =>
         mission.Index.Plan.Object(new ObjectKey(12, herc))!.Group;
 

@@ -39,6 +39,18 @@ public class EditorPropertyTests
     }
 
     [Fact]
+    public void A_structures_type_is_changed()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var structure = mission.AddStructure();
+        mission.Types.RequestType(14, structure, 1);
+        mission.Types.RunRequest();
+        Assert.Null(mission.Types.Failure);
+        Assert.Equal(1, mission.Index.Plan.Object(new ObjectKey(14, structure))!.TypeIndex);
+    }
+
+    [Fact]
     public void A_mount_takes_a_weapon_with_its_guidance_and_then_another_guidance()
     {
         using var fixture = new EditorFixture();
@@ -111,6 +123,20 @@ public class EditorPropertyTests
         mission.Headings.Request(16, group, null);
         mission.Headings.RunRequest();
         Assert.Null(OwnHeadings.Degrees(mission.Source, 16, group));
+    }
+
+    [Fact]
+    public void A_group_with_no_first_order_keeps_its_own_heading()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var structure = mission.AddStructure();
+        var group = mission.Index.Plan.Object(new ObjectKey(14, structure))!.Group;
+        mission.Headings.Request(16, group, null);
+        mission.Headings.RunRequest();
+        Assert.Equal("It has no first order to take its heading from, and the mission crashes loading a group with neither.",
+            mission.Headings.Failure);
+        Assert.NotNull(OwnHeadings.Degrees(mission.Source, 16, group));
     }
 
     [Fact]
