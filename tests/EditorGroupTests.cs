@@ -132,6 +132,34 @@ public class EditorGroupTests
     }
 
     [Fact]
+    public void A_ramming_order_is_aimed_at_the_squad_and_keeps_a_target()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var herc = mission.AddHerc();
+        var group = mission.GroupOf(herc);
+        mission.Orders.RequestVerb(group, 0, 1);
+        mission.Orders.RunRequest();
+        var order = mission.Orders.Slots(group)[0].Order;
+        Assert.Equal((1, 0, 0), (order.Verb, order.SubjectKind, order.SubjectRef));
+        mission.Orders.RequestSubject(group, 0, -1, -1);
+        mission.Orders.RunRequest();
+        Assert.Equal("That order needs a subject.", mission.Orders.Failure);
+    }
+
+    [Fact]
+    public void A_flyer_group_is_not_ordered_to_ram()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        Assert.Null(mission.Flyers.Add(0, MissionSide.Cybrid, 4000, 4000));
+        var group = mission.Index.Groups[^1].Guid;
+        mission.Orders.RequestVerb(group, 0, 1);
+        mission.Orders.RunRequest();
+        Assert.Equal("Not for a flyer group: the game has no flyer behavior for it, and crashes.", mission.Orders.Failure);
+    }
+
+    [Fact]
     public void A_group_holds_at_most_ten_orders()
     {
         using var fixture = new EditorFixture();
