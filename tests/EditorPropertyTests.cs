@@ -168,7 +168,7 @@ public class EditorPropertyTests
     }
 
     [Fact]
-    public void A_herc_a_win_condition_is_about_or_a_squadmate_is_not_deleted()
+    public void A_herc_a_win_condition_is_about_one_firing_a_trigger_or_a_squadmate_is_not_deleted()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
@@ -179,6 +179,11 @@ public class EditorPropertyTests
         Assert.NotEmpty(mission.Deleter.BlockersOf(placed).Object.Objectives);
         Assert.Equal("the mission references or needs it; its Properties view says what.", mission.Deleter.Delete(placed));
         Assert.NotNull(mission.Fitter.Record(herc));
+        var firing = mission.AddHerc();
+        var trigger = mission.NewTrigger();
+        mission.Actions.RequestObjectAction(new ObjectKey(12, firing), true, trigger);
+        mission.Actions.RunRequest();
+        Assert.Equal([trigger], mission.Deleter.BlockersOf(mission.Index.ObjectOf(new ObjectKey(12, firing))!).OwnTriggers);
         Assert.Equal("Squadmates are added and removed in the Player's squad view.",
             mission.Deleter.BlockersOf(mission.Index.ObjectOf(new ObjectKey(12, 0))!).Fixed);
     }

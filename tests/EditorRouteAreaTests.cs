@@ -153,6 +153,34 @@ public class EditorRouteAreaTests
     }
 
     [Fact]
+    public void A_release_off_the_ground_ends_the_box_where_the_drag_last_was()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        mission.AreaPlacing.BeginBox();
+        mission.AreaPlacing.Press(new(4000, 4000, 0));
+        mission.AreaPlacing.Hover(new(5000, 6000, 0));
+        mission.AreaPlacing.Release(null);
+        mission.AreaPlacing.RunRequest();
+        var box = mission.Index.Area(((AreaSelection)mission.Selection.Current!).Guid)!.Area;
+        Assert.Equal((5000, 6000), (box.B.X, box.B.Y));
+    }
+
+    [Fact]
+    public void A_cancelled_route_places_nothing()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var count = mission.Index.Routes.Count;
+        mission.Placing.BeginNew();
+        mission.Placing.Click(new Camera(), Corner, new Vec3i(4000, 4000, 0));
+        mission.Placing.Cancel();
+        mission.Placing.RunRequest();
+        Assert.Equal(count, mission.Index.Routes.Count);
+        Assert.False(mission.History.CanUndo);
+    }
+
+    [Fact]
     public void Routes_and_areas_are_not_placed_at_once()
     {
         using var fixture = new EditorFixture();
