@@ -148,6 +148,18 @@ public class EditorGroupTests
     }
 
     [Fact]
+    public void An_order_ends_when_a_trigger_activates()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var group = mission.GroupOf(mission.AddHerc());
+        var trigger = mission.NewTrigger();
+        mission.Orders.RequestAction(group, 0, trigger);
+        mission.Orders.RunRequest();
+        Assert.Equal(trigger, mission.Orders.Slots(group)[0].Order.ActionRef);
+    }
+
+    [Fact]
     public void A_flyer_group_is_not_ordered_to_ram()
     {
         using var fixture = new EditorFixture();
