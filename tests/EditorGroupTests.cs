@@ -42,8 +42,7 @@ public class EditorGroupTests
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
-        var structure = mission.AddStructure();
-        var group = mission.Index.Plan.Object(new ObjectKey(14, structure))!.Group;
+        var group = mission.GroupOf(mission.AddStructure(), 14);
         Assert.Equal("Its formation has no pad to lay.", mission.Pads.WhyFixed(group));
         mission.Formations.Request(group, 5);
         mission.Formations.RunRequest();

@@ -7,9 +7,9 @@ namespace Tests;
 internal static class EditorMissionSteps
 {
     /// <summary>A Cybrid HERC of a chassis in a group of its own, as the Toolbox drops one; its guid.</summary>
-    public static short AddHerc(this EditorMission mission, int chassis = 0, int x = 2000, int y = 2000)
+    public static short AddHerc(this EditorMission mission, int chassis = 0)
     {
-        Assert.Null(mission.Hercs.Add(chassis, MissionSide.Cybrid, x, y));
+        Assert.Null(mission.Hercs.Add(chassis, MissionSide.Cybrid, 2000, 2000));
         return ((ObjectSelection)mission.Selection.Current!).Guid;
     }
 
@@ -20,8 +20,8 @@ internal static class EditorMissionSteps
         return ((ObjectSelection)mission.Selection.Current!).Guid;
     }
 
-    public static short GroupOf(this EditorMission mission, short herc) =>
-        mission.Index.Plan.Object(new ObjectKey(12, herc))!.Group;
+    public static short GroupOf(this EditorMission mission, short member, int row = 12) =>
+        mission.Index.Plan.Object(new ObjectKey(row, member))!.Group;
 
     /// <summary>A new trigger, as "New trigger" makes one; its guid.</summary>
     public static short NewTrigger(this EditorMission mission, short area = -1)

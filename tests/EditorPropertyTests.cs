@@ -130,8 +130,7 @@ public class EditorPropertyTests
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
-        var structure = mission.AddStructure();
-        var group = mission.Index.Plan.Object(new ObjectKey(14, structure))!.Group;
+        var group = mission.GroupOf(mission.AddStructure(), 14);
         mission.Headings.Request(16, group, null);
         mission.Headings.RunRequest();
         Assert.Equal("It has no first order to take its heading from, and the mission crashes loading a group with neither.",
