@@ -117,6 +117,26 @@ public class EditorRouteAreaTests
     }
 
     [Fact]
+    public void A_loop_takes_a_waypoint_on_its_closing_leg_and_opens_when_one_is_left()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        var route = PlaceRoute(mission, (4000, 4000), (6000, 4000));
+        mission.Routes.RequestClosed(route, true);
+        mission.Routes.RunRequest();
+        mission.Routes.RequestInsert(route, 1);
+        mission.Routes.RunRequest();
+        Assert.Equal([new(4000, 4000), new(6000, 4000), new(5000, 4000), new(4000, 4000)],
+            mission.Index.Route(route)!.Points.Select(point => (point.X, point.Y)));
+        for (var i = 0; i < 2; i++)
+        {
+            mission.Routes.RequestRemove(route, 0);
+            mission.Routes.RunRequest();
+        }
+        Assert.Equal(5000, mission.Index.Route(route)!.Points.Single().X);
+    }
+
+    [Fact]
     public void A_group_walks_a_route_which_then_is_not_deleted()
     {
         using var fixture = new EditorFixture();
