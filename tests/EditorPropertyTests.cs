@@ -69,7 +69,7 @@ public class EditorPropertyTests
     }
 
     [Fact]
-    public void A_saved_preset_is_found_by_name_and_applied_leaving_mounts_without_weapons_alone()
+    public void A_saved_preset_is_applied_leaving_mounts_without_weapons_alone_and_overwritten_by_name()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
@@ -82,6 +82,8 @@ public class EditorPropertyTests
         var fit = mission.Fitter.Fit(herc, null)!.Value;
         Assert.Equal(4, fit.Weapons[0]);
         Assert.Equal(-1, fit.Weapons[4]);
+        presets.Save(1, "BRAWLER", [new(0, 3, 5)]);
+        Assert.Equal("BRAWLER", Assert.Single(presets.For(1)).Name);
     }
 
     [Fact]
@@ -100,15 +102,23 @@ public class EditorPropertyTests
     }
 
     [Fact]
-    public void Radar_is_turned_off_outside_a_fight()
+    public void Radar_is_turned_off_outside_a_fight_unless_a_random_table_turns_it_on()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
         var herc = mission.AddHerc();
-        var on = RadarSettings.Current(mission.Source, herc);
-        mission.RadarSettings.Request(herc, !on);
+        mission.RadarSettings.Request(herc, false);
         mission.RadarSettings.RunRequest();
-        Assert.Equal(!on, RadarSettings.Current(mission.Source, herc));
+        Assert.False(RadarSettings.Current(mission.Source, herc));
+        mission.RadarSettings.Request(herc, true);
+        mission.RadarSettings.RunRequest();
+        mission.TableEditor.RequestCreate(12, herc);
+        mission.TableEditor.RunRequest();
+        mission.RadarSettings.Request(herc, false);
+        mission.RadarSettings.RunRequest();
+        Assert.Equal("The random table it picks from turns its radar on, so it can't be turned off here.",
+            mission.RadarSettings.Failure);
+        Assert.True(RadarSettings.Current(mission.Source, herc));
     }
 
     [Fact]
@@ -139,7 +149,7 @@ public class EditorPropertyTests
     }
 
     [Fact]
-    public void A_herc_activates_a_trigger_when_engaged_and_when_defeated()
+    public void A_herc_activates_a_trigger_when_engaged_and_when_defeated_and_keeps_one_a_table_supplies()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
@@ -149,9 +159,14 @@ public class EditorPropertyTests
         mission.Actions.RunRequest();
         mission.Actions.RequestObjectAction(new ObjectKey(12, herc), true, trigger);
         mission.Actions.RunRequest();
-        var record = mission.Fitter.Record(herc)!;
-        Assert.Equal(trigger, record.EngagementActionRef);
-        Assert.Equal(trigger, record.DefeatActionRef);
+        Assert.Equal(trigger, mission.Fitter.Record(herc)!.EngagementActionRef);
+        Assert.Equal(trigger, mission.Fitter.Record(herc)!.DefeatActionRef);
+        mission.TableEditor.RequestCreate(12, herc);
+        mission.TableEditor.RunRequest();
+        mission.Actions.RequestObjectAction(new ObjectKey(12, herc), true, -1);
+        mission.Actions.RunRequest();
+        Assert.Equal("A random table supplies it, so it cannot be taken away.", mission.Actions.Failure);
+        Assert.Equal(trigger, mission.Fitter.Record(herc)!.DefeatActionRef);
     }
 
     [Fact]
