@@ -51,7 +51,7 @@ public class EditorPropertyTests
     }
 
     [Fact]
-    public void A_mount_takes_a_weapon_with_its_guidance_and_then_another_guidance()
+    public void A_mount_takes_a_weapon_with_its_guidance_and_a_launcher_another_guidance()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
@@ -61,9 +61,12 @@ public class EditorPropertyTests
         var fit = mission.Fitter.Fit(herc, null)!.Value;
         Assert.Equal(3, fit.Weapons[2]);
         Assert.Equal((short)Brirator.Engine.Shell.ShellHangar.FitGuidance(3), fit.Ammo[2]);
-        mission.Fitter.RequestGuidance(herc, 2, 1);
+        mission.Fitter.RequestWeapon(herc, 3, 19);
         mission.Fitter.RunRequest();
-        Assert.Equal(1, mission.Fitter.Fit(herc, null)!.Value.Ammo[2]);
+        Assert.Equal(0, mission.Fitter.Fit(herc, null)!.Value.Ammo[3]);
+        mission.Fitter.RequestGuidance(herc, 3, 2);
+        mission.Fitter.RunRequest();
+        Assert.Equal(2, mission.Fitter.Fit(herc, null)!.Value.Ammo[3]);
         Assert.Equal("The install has no arming layout for this chassis, so its weapons are not changed here.",
             mission.Fitter.WhyNoWeapons(2, 0));
     }
