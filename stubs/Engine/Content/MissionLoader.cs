@@ -1,7 +1,7 @@
 // Stands in for the engine's MissionLoader (real work): takes a mission's script as the simulator loads it from the
 // hand-off folder, with the zone it plays on: the zone's files beside the script when the mission has its own,
 // else the install's.
-using Brirator.Engine.Platform;
+using DorbeVia.Core.Io;
 using Brirator.Engine.Shell;
 using DorbeVia.Core.Data.File.Dat.Sim;
 using DorbeVia.Core.Data.File.Msn.Script;
@@ -19,7 +19,7 @@ public static class MissionLoader
     {
         var directory = Path.GetDirectoryName(Path.GetFullPath(scriptPath))!;
         string header = $"ZONE{script.ZoneIndex}.DAT", heightmap = $"ZONE{script.ZoneIndex}.DBA";
-        string besideHeader = InstallFolders.File(directory, header), besideHeightmap = InstallFolders.File(directory, heightmap);
+        string besideHeader = CaseInsensitivePath.Combine(directory, header), besideHeightmap = CaseInsensitivePath.Combine(directory, heightmap);
         var (dat, dba) = File.Exists(besideHeader) && File.Exists(besideHeightmap)
             ? (File.ReadAllBytes(besideHeader), File.ReadAllBytes(besideHeightmap))
             : (content.Read("dat", header), content.Read("dba", heightmap));

@@ -1,6 +1,7 @@
 // Stands in for the engine's CustomMissions (real work): the missions beside the saved ones, as bundles (.hcm): the
 // install's Missions folder, where bundles are exported, and the missions that come with BRIRATOR, the bundles in
 // the Missions folder beside the program. A saved mission's about and zone come from the install's MSN folder.
+using DorbeVia.Core.Io;
 using DorbeVia.Core.Data.File.Dat.Sim;
 using DorbeVia.Core.Data.File.Msn;
 
@@ -15,7 +16,7 @@ public static class CustomMissions
 
     static string Included => Path.Combine(AppContext.BaseDirectory, MissionsFolder);
 
-    public static string Folder(string installRoot) => InstallFolders.Of(installRoot, MissionsFolder);
+    public static string Folder(string installRoot) => CaseInsensitivePath.Combine(installRoot, MissionsFolder);
 
     /// <summary>The names of the missions that come with BRIRATOR.</summary>
     public static IEnumerable<string> IncludedNames() => Directory.Exists(Included)
@@ -55,7 +56,7 @@ public static class CustomMissions
     }
 
     static string Beside(string installRoot, string name, string extension) =>
-        InstallFolders.File(Path.GetDirectoryName(SavedMissions.MissionPath(installRoot, name))!, name + extension);
+        CaseInsensitivePath.Combine(Path.GetDirectoryName(SavedMissions.MissionPath(installRoot, name))!, name + extension);
 
     static MissionBundle? Bundle(string name) =>
         FindIncluded(name) is { } path ? MissionBundle.Read(path, IncludedText, out _) : null;

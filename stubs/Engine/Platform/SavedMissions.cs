@@ -1,6 +1,7 @@
 // Stands in for the engine's SavedMissions (real work): the missions saved into the install's MSN folder, each as
 // NAME.MSN with its text NAME.<language>, its about NAME.ABT and its own zone NAME.DAT and NAME.DBA, which the game
 // loads instead of an archived mission of that name.
+using DorbeVia.Core.Io;
 using DorbeVia.Core.Data.File.Dat.Sim;
 using DorbeVia.Core.Data.File.Msn;
 
@@ -11,7 +12,7 @@ public static class SavedMissions
     const string Folder = "MSN", Extension = ".MSN";
     const int LongestName = 8;
 
-    static string FolderOf(string installRoot) => InstallFolders.Of(installRoot, Folder);
+    static string FolderOf(string installRoot) => CaseInsensitivePath.Combine(installRoot, Folder);
 
     /// <summary>The saved missions' file names, NAME.MSN.</summary>
     public static IEnumerable<string> List(string installRoot) => Directory.Exists(FolderOf(installRoot))
@@ -21,10 +22,10 @@ public static class SavedMissions
 
     public static bool Exists(string installRoot, string name) => File.Exists(MissionPath(installRoot, name));
 
-    public static string MissionPath(string installRoot, string name) => InstallFolders.File(FolderOf(installRoot), name + Extension);
+    public static string MissionPath(string installRoot, string name) => CaseInsensitivePath.Combine(FolderOf(installRoot), name + Extension);
 
     public static string TextPath(string installRoot, string name, string language) =>
-        InstallFolders.File(FolderOf(installRoot), $"{name}.{language}");
+        CaseInsensitivePath.Combine(FolderOf(installRoot), $"{name}.{language}");
 
     /// <summary>Why a mission cannot be saved under the name, or null: the game takes file names of up to eight
     /// letters, digits or underscores.</summary>
@@ -52,9 +53,9 @@ public static class SavedMissions
         if (File.Exists(mission)) File.Copy(mission, mission + ".bak", overwrite: true);
         Put(mission, msn);
         Put(TextPath(installRoot, name, language), txt);
-        Put(InstallFolders.File(folder, name + MissionAbout.Extension), about.IsBlank ? null : about.Write());
-        Put(InstallFolders.File(folder, name + ".DAT"), ownZone?.WriteHeader());
-        Put(InstallFolders.File(folder, name + ".DBA"), ownZone?.WriteHeightmap());
+        Put(CaseInsensitivePath.Combine(folder, name + MissionAbout.Extension), about.IsBlank ? null : about.Write());
+        Put(CaseInsensitivePath.Combine(folder, name + ".DAT"), ownZone?.WriteHeader());
+        Put(CaseInsensitivePath.Combine(folder, name + ".DBA"), ownZone?.WriteHeightmap());
         return written;
     }
 }

@@ -1,6 +1,7 @@
 // Stands in for the engine's MissionFileLaunch (real work): finds a mission by name (saved in the install, coming
 // with BRIRATOR, or in the archives' MSN folder), generates it as a launch does and writes the simulator's hand-off
 // beside its script.dat: the zone's files when it has its own, and player.mec when the squad comes from the mission.
+using DorbeVia.Core.Io;
 using Brirator.Engine.Content;
 using Brirator.Engine.Numerics;
 using Brirator.Engine.Platform;
@@ -71,7 +72,7 @@ public static class MissionFileLaunch
         if (Open(shell, installRoot, name, playCache, fromGame ? new SimRandom() : SimRandom.Lowest(), out var document, out _, out failure) is null)
             return null;
         File.WriteAllBytes(Path.Combine(playCache, Text), document!.MissionText);
-        return InstallFolders.File(installRoot, Simulator);
+        return CaseInsensitivePath.Combine(installRoot, Simulator);
     }
 
     /// <summary>Empties a hand-off folder of its files.</summary>

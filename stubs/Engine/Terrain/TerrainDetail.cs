@@ -1,4 +1,6 @@
 // Stands in for the engine's TerrainDetail (real work): the terrain detail option the game keeps in its Prefs.cfg.
+using DorbeVia.Core.Io;
+
 namespace Brirator.Engine.Terrain;
 
 public static class TerrainDetail
@@ -9,10 +11,8 @@ public static class TerrainDetail
     /// <summary>The level set in the working folder's Prefs.cfg, 0 without one.</summary>
     public static int LevelFrom(string dataDirectory)
     {
-        var path = Directory.Exists(dataDirectory)
-            ? Directory.EnumerateFiles(dataDirectory).FirstOrDefault(file => Path.GetFileName(file).Equals(Prefs, StringComparison.OrdinalIgnoreCase))
-            : null;
-        var bytes = path is null ? [] : File.ReadAllBytes(path);
+        var path = CaseInsensitivePath.Combine(dataDirectory, Prefs);
+        var bytes = File.Exists(path) ? File.ReadAllBytes(path) : [];
         return bytes.Length > DetailOption ? bytes[DetailOption] : 0;
     }
 }
