@@ -54,6 +54,15 @@ public class EditorConditionTests
     }
 
     [Fact]
+    public void A_new_mission_is_played_outside_the_campaign_so_a_variable_test_is_warned_of()
+    {
+        using var fixture = new EditorFixture();
+        var mission = fixture.NewMission();
+        Assert.False(mission.Presence.Campaign());
+        Assert.False(mission.Debrief.Campaign());
+    }
+
+    [Fact]
     public void An_unused_condition_is_deleted_and_a_range_is_made_only_over_a_draw()
     {
         using var fixture = new EditorFixture();

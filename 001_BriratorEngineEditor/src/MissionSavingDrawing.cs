@@ -57,7 +57,7 @@ internal sealed partial class MissionSaving
             case Prompt.ExportFolder: DrawExportFolder(); break;
             case Prompt.BundleFolder: DrawBundleFolder(owner); break;
             case Prompt.Message:
-                ImGui.TextWrapped(_message);
+                EditorText.Wrapped(_message);
                 if (Buttons("OK") == 0 || ImGui.IsKeyPressed(ImGuiKey.Escape))
                 {
                     Close();
@@ -124,7 +124,8 @@ internal sealed partial class MissionSaving
                 return;
         }
 
-        if (ImGui.IsKeyPressed(ImGuiKey.Escape))
+        // The Escape press that raised the prompt, on the frame it appears, does not also cancel it.
+        if (ImGui.IsKeyPressed(ImGuiKey.Escape) && !ImGui.IsWindowAppearing())
         {
             Cancel();
         }

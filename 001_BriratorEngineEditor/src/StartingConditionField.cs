@@ -127,7 +127,7 @@ internal sealed class StartingConditionField
         }
 
         ImGui.SameLine();
-        ImGui.Text("%");
+        ImGui.Text("%%");
 
         if (undamaged)
             return;

@@ -180,7 +180,7 @@ public sealed unsafe class EngineWindow : IDisposable
     private sealed class Keyboard : IKeyboard
     {
         private readonly bool[] _down = new bool[512];
-        // Keys pressed since the last poll: a press and release within one frame still reads as pressed that frame.
+        // Keys pressed or released since the last poll: a key down at any time during a frame reads as held that frame.
         public readonly bool[] Taps = new bool[512];
         public event Action<IKeyboard, Key, int>? KeyDown;
         public event Action<IKeyboard, Key, int>? KeyUp;
@@ -192,9 +192,9 @@ public sealed unsafe class EngineWindow : IDisposable
         {
             if (key < 0 || key >= _down.Length || action > Glfw.Press) return;
             _down[key] = action == Glfw.Press;
+            Taps[key] = true;
             if (action == Glfw.Press)
             {
-                Taps[key] = true;
                 KeyDown?.Invoke(this, (Key)key, scancode);
             }
             else KeyUp?.Invoke(this, (Key)key, scancode);

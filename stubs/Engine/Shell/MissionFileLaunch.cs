@@ -34,7 +34,7 @@ public static class MissionFileLaunch
         var stem = Path.GetFileNameWithoutExtension(name);
         var text = "." + shellContent.Language;
         byte[]? msn = null, txt = null;
-        var source = PlayerMachineSource.Custom;
+        var source = PlayerMachineSource.FromList;
         if (SavedMissions.Exists(installRoot, stem))
         {
             msn = File.ReadAllBytes(SavedMissions.MissionPath(installRoot, stem));
@@ -64,7 +64,7 @@ public static class MissionFileLaunch
     /// <summary>Opens a mission held in memory, as a new one outside the campaign.</summary>
     public static string? OpenNew(GameContent shellContent, string installRoot, string name, byte[] msn, byte[] text,
         ZoneFiles? zone, string directory, SimRandom random, out MissionDocument? document, out MissionSquad? squad, out string? failure) =>
-        Hand(msn, text, zone, directory, random, PlayerMachineSource.Custom, out document, out squad, out failure);
+        Hand(msn, text, zone, directory, random, PlayerMachineSource.FromList, out document, out squad, out failure);
 
     /// <summary>Writes the hand-off that plays the saved mission in <paramref name="playCache"/>: the simulator's path, or null with the failure.</summary>
     public static string? Write(GameContent shell, string installRoot, string name, string playCache, bool fromGame, out string? failure)

@@ -7,9 +7,9 @@ public enum PlayerMachineSource
     Campaign,
     /// <summary>The career's HERCs, for the player and the squad.</summary>
     Career,
-    /// <summary>A mission outside the campaign, played as its file lists the squad.</summary>
+    /// <summary>A mission file a campaign loads, played as its file lists the squad.</summary>
     Custom,
-    /// <summary>The HERC the mission lists for the player.</summary>
+    /// <summary>The HERC the mission lists for the player: a saved or new mission, outside the campaign.</summary>
     FromList,
     /// <summary>The HERC the launch's seed draws.</summary>
     FromSeed,
