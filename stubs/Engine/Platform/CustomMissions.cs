@@ -32,7 +32,7 @@ public static class CustomMissions
     /// <summary>A saved mission's about, else an included one's, else null.</summary>
     public static MissionAbout? About(string installRoot, string name)
     {
-        var saved = Beside(installRoot, name, MissionAbout.Extension);
+        var saved = SavedMissions.PathOf(installRoot, name, MissionAbout.Extension);
         if (File.Exists(saved)) return MissionAbout.Parse(File.ReadAllBytes(saved));
         return SavedMissions.Exists(installRoot, name) ? null : Bundle(name)?.About;
     }
@@ -43,7 +43,7 @@ public static class CustomMissions
     {
         strays = null;
         if (!SavedMissions.Exists(installRoot, name)) return Bundle(name)?.Zone;
-        string header = Beside(installRoot, name, ".DAT"), heightmap = Beside(installRoot, name, ".DBA");
+        string header = SavedMissions.PathOf(installRoot, name, ".DAT"), heightmap = SavedMissions.PathOf(installRoot, name, ".DBA");
         if (!File.Exists(header) && !File.Exists(heightmap)) return null;
         if (File.Exists(header) != File.Exists(heightmap))
         {
@@ -54,9 +54,6 @@ public static class CustomMissions
         if (zone is null) strays = $"{name}'s own zone: {failure}";
         return zone;
     }
-
-    static string Beside(string installRoot, string name, string extension) =>
-        CaseInsensitivePath.Combine(Path.GetDirectoryName(SavedMissions.MissionPath(installRoot, name))!, name + extension);
 
     static MissionBundle? Bundle(string name) =>
         FindIncluded(name) is { } path ? MissionBundle.Read(path, IncludedText, out _) : null;

@@ -22,10 +22,13 @@ public static class SavedMissions
 
     public static bool Exists(string installRoot, string name) => File.Exists(MissionPath(installRoot, name));
 
-    public static string MissionPath(string installRoot, string name) => CaseInsensitivePath.Combine(FolderOf(installRoot), name + Extension);
+    public static string MissionPath(string installRoot, string name) => PathOf(installRoot, name, Extension);
 
-    public static string TextPath(string installRoot, string name, string language) =>
-        CaseInsensitivePath.Combine(FolderOf(installRoot), $"{name}.{language}");
+    public static string TextPath(string installRoot, string name, string language) => PathOf(installRoot, name, "." + language);
+
+    /// <summary>A file saved beside the mission, NAME plus the extension, in the install's MSN folder.</summary>
+    public static string PathOf(string installRoot, string name, string extension) =>
+        CaseInsensitivePath.Combine(FolderOf(installRoot), name + extension);
 
     /// <summary>Why a mission cannot be saved under the name, or null: the game takes file names of up to eight
     /// letters, digits or underscores.</summary>
@@ -40,8 +43,7 @@ public static class SavedMissions
     public static IReadOnlyList<string> Write(string installRoot, string name, string language, byte[] msn, byte[]? txt,
         MissionAbout about, ZoneFiles? ownZone)
     {
-        var folder = FolderOf(installRoot);
-        Directory.CreateDirectory(folder);
+        Directory.CreateDirectory(FolderOf(installRoot));
         List<string> written = [];
         void Put(string path, byte[]? bytes)
         {
@@ -53,9 +55,9 @@ public static class SavedMissions
         if (File.Exists(mission)) File.Copy(mission, mission + ".bak", overwrite: true);
         Put(mission, msn);
         Put(TextPath(installRoot, name, language), txt);
-        Put(CaseInsensitivePath.Combine(folder, name + MissionAbout.Extension), about.IsBlank ? null : about.Write());
-        Put(CaseInsensitivePath.Combine(folder, name + ".DAT"), ownZone?.WriteHeader());
-        Put(CaseInsensitivePath.Combine(folder, name + ".DBA"), ownZone?.WriteHeightmap());
+        Put(PathOf(installRoot, name, MissionAbout.Extension), about.IsBlank ? null : about.Write());
+        Put(PathOf(installRoot, name, ".DAT"), ownZone?.WriteHeader());
+        Put(PathOf(installRoot, name, ".DBA"), ownZone?.WriteHeightmap());
         return written;
     }
 }
