@@ -40,12 +40,12 @@ public sealed class MissionSquad
         // Each squad HERC as this load left it: the script.dat slot its record took, read back as a mech record.
         var layout = _document.Layout;
         var mechs = _document.Mission.Mechs ?? [];
-        var slots = generator.Provenance.Slots(MsnRecordId.Mechs - FirstScriptRow + 1);
+        var slots = generator.Provenance.Slots(MsnRecordId.Mechs - FirstScriptRow + 1).ToList();
         var script = new ScriptDatTransformer().Parse(generator.WriteScriptDat());
         var codec = new MissionFileTransformer();
         var members = Enumerable.Range(0, SquadRoster.Positions(layout))
             .Select(position => Array.FindIndex(mechs, mech => mech.GUID == SquadRoster.Member(layout, position)))
-            .Select(index => slots.ToList().FindIndex(slot => slot.Created == new MsnRecordId(MsnRecordId.Mechs, index)))
+            .Select(index => slots.FindIndex(slot => slot.Created == new MsnRecordId(MsnRecordId.Mechs, index)))
             .Where(slot => slot >= 0)
             .Select(slot => (MechRosterEntry144)codec.Record(MsnRecordId.Mechs, [0, 0, 0, .. script.Mechs[slot].Words]))
             .ToList();
