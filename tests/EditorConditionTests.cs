@@ -54,12 +54,15 @@ public class EditorConditionTests
     }
 
     [Fact]
-    public void A_new_mission_is_played_outside_the_campaign_so_a_variable_test_is_warned_of()
+    public void A_new_mission_is_played_outside_the_campaign_so_a_variable_test_is_warned_of_and_an_archived_one_is_not()
     {
         using var fixture = new EditorFixture();
         var mission = fixture.NewMission();
         Assert.False(mission.Presence.Campaign());
         Assert.False(mission.Debrief.Campaign());
+        var archived = fixture.Open("SAMPLE");
+        Assert.True(archived.Presence.Campaign());
+        Assert.True(archived.Debrief.Campaign());
     }
 
     [Fact]

@@ -46,6 +46,15 @@ internal sealed class EditorFixture : IDisposable
             () => Content, Cybrid, Zones);
     }
 
+    /// <summary>A mission found by name, opened as Load from VOL opens it.</summary>
+    public EditorMission Open(string name)
+    {
+        var opened = MissionOpener.Open(Content, Install, name, _cache, out var source, out var squad, out var failure)
+            ?? throw new InvalidOperationException(failure);
+        return EditorMission.Open(Content, opened, name, ShellWorkingFiles.DataDirectory(Install), source, squad,
+            () => Content, Cybrid, Zones);
+    }
+
     public void Dispose() => Directory.Delete(Install, true);
 
     private static void Copy(string from, string to)

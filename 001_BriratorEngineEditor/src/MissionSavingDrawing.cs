@@ -643,7 +643,7 @@ internal sealed partial class MissionSaving
         if (_typedProblem != null)
         {
             ImGui.PushStyleColor(ImGuiCol.Text, ProblemColor);
-            ImGui.TextWrapped(_typedProblem);
+            EditorText.Wrapped(_typedProblem);
             ImGui.PopStyleColor();
         }
     }

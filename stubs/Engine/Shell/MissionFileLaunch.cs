@@ -50,7 +50,7 @@ public static class MissionFileLaunch
         else if (shellContent.ReadArchived(Folder, stem + Extension) is { } archived)
         {
             (msn, txt) = (archived, shellContent.ReadArchived(Folder, stem + text));
-            source = PlayerMachineSource.Campaign;
+            source = PlayerMachineSource.Custom;
         }
         if (msn is null)
         {
@@ -99,7 +99,7 @@ public static class MissionFileLaunch
         {
             document = MissionDocument.Read(msn, text, Generation(random));
             // An archived mission with a training number is a practice mission, whose HERC the practice screen picks.
-            if (source == PlayerMachineSource.Campaign && document.LaunchHeader[TrainingWord] != 0) source = PlayerMachineSource.HercType;
+            if (source == PlayerMachineSource.Custom && document.LaunchHeader[TrainingWord] != 0) source = PlayerMachineSource.HercType;
             squad = new MissionSquad(source, document);
             Directory.CreateDirectory(directory);
             var script = Path.Combine(directory, Script);
