@@ -1,6 +1,7 @@
 using Brirator.Engine.Content;
 using Brirator.Engine.Editor;
 using Brirator.Engine.Platform;
+using Brirator.Engine.Shell;
 using DorbeVia.Core.Data.File.Msn;
 using DorbeVia.Core.Io.Transform;
 using DorbeVia.Core.Io.Transform.Common;
@@ -41,19 +42,19 @@ internal sealed class EditorFixture : IDisposable
         var opened = MissionOpener.OpenNew(Content, Install, name,
             ((ByteTransformer<MissionFile>)new MissionFileTransformer()).Write(file),
             ((ByteTransformer<MissionStringFile>)new MissionStringFileTransformer()).Write(text), null, _cache,
-            out var source, out var squad, out var failure) ?? throw new InvalidOperationException(failure);
-        return EditorMission.Open(Content, opened, name, ShellWorkingFiles.DataDirectory(Install), source, squad,
-            () => Content, Cybrid, Zones);
+            out var source, out var squad, out var failure);
+        return Edit(opened, failure, name, source, squad);
     }
 
     /// <summary>A mission found by name, opened as Load from VOL opens it.</summary>
-    public EditorMission Open(string name)
-    {
-        var opened = MissionOpener.Open(Content, Install, name, _cache, out var source, out var squad, out var failure)
-            ?? throw new InvalidOperationException(failure);
-        return EditorMission.Open(Content, opened, name, ShellWorkingFiles.DataDirectory(Install), source, squad,
-            () => Content, Cybrid, Zones);
-    }
+    public EditorMission Open(string name) =>
+        Edit(MissionOpener.Open(Content, Install, name, _cache, out var source, out var squad, out var failure), failure, name,
+            source, squad);
+
+    /// <summary>An opened mission in the editor, as EditorHost hands it on; a failed open throws its failure.</summary>
+    private EditorMission Edit(string? opened, string? failure, string name, MissionDocument source, MissionSquad squad) =>
+        EditorMission.Open(Content, opened ?? throw new InvalidOperationException(failure), name,
+            ShellWorkingFiles.DataDirectory(Install), source, squad, () => Content, Cybrid, Zones);
 
     public void Dispose() => Directory.Delete(Install, true);
 
