@@ -202,7 +202,7 @@ internal sealed class MissionBrowser
         {
             // Popped straight after, so only the failure text takes the colour.
             ImGui.PushStyleColor(ImGuiCol.Text, FailureColor);
-            ImGui.TextWrapped(Failure);
+            EditorText.Wrapped(Failure);
             ImGui.PopStyleColor();
         }
     }
