@@ -360,6 +360,7 @@ public sealed class EditorHost {
     // Escape is what the dialogs take to close themselves, so it only returns to the game when nothing is open, and
     // once per press rather than once per frame.
     var escape = escaped && !_escapeHeld && !control && !_saving.IsOpen && !_newMission.IsOpen
+      && !_volBrowser.IsOpen && !_customBrowser.IsOpen && (_imgui == null || !ImGui.GetIO().WantCaptureKeyboard)
       && _mission?.Presets.IsOpen != true && _mission?.Sculptor.Asking != true && !_playInGame.Running;
     // The held state is stored every frame, even when a dialog swallowed the press, so closing a
     // dialog with Escape does not also count as a fresh press afterwards.
@@ -868,7 +869,7 @@ public sealed class EditorHost {
     if(_mission == null || _mission.Dragging) return;
     var picker = _mission.Picker;
     var ground = request.AtPointer
-      ? picker.GroundAt(_camera, _mouse?.Position ?? Viewport / 2f, Viewport)
+      ? picker.GroundAt(_camera, _mouse != null ? _padPointer.PositionOf(_mouse) : Viewport / 2f, Viewport)
       : picker.GroundAt(_camera, Viewport / 2f, Viewport) ?? new Vec3i((int)_editorCamera.WorldPosition.X, (int)_editorCamera.WorldPosition.Y, 0);
     _toolbox.Status = ground is { } at
       ? request.Kind switch {
