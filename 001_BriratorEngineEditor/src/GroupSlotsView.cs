@@ -201,7 +201,7 @@ internal sealed class GroupSlotsView
             foreach (var typeIndex in _catalog.Of(kind, group.Side))
             {
                 // Picking the current type again sends no request.
-                if (Entry(_catalog.NameOf(kind, typeIndex), typeIndex == member.TypeIndex, typeNote) &&
+                if (Entry(_catalog.NameOf(kind, typeIndex), typeIndex == member.TypeIndex, null, typeNote) &&
                     typeIndex != member.TypeIndex)
                 {
                     if (mech)
