@@ -370,6 +370,8 @@ internal sealed class PointMover
     /// </summary>
     public void Commit(MoveTarget target, Vec3i before, int x, int y, int z)
     {
+        // Cleared first so a reason from an earlier refusal does not outlive this call.
+        Failure = null;
         // Fixedness is checked again at drop time, because the records can change between picking
         // a target and committing it.
         var fixedBecause = target switch
@@ -400,8 +402,9 @@ internal sealed class PointMover
         }
         catch (InvalidOperationException exception)
         {
-            // A refused commit is reported on the error stream and cancelled; Failure is left as
-            // it was.
+            // A refused commit is reported on the error stream, leaves its reason in Failure and
+            // is cancelled.
+            Failure = exception.Message;
             Console.Error.WriteLine($"Cannot move {Describe(target)}: {exception.Message}");
             Cancel(target, before);
             return;
