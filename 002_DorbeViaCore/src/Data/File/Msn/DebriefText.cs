@@ -177,6 +177,6 @@ public static class DebriefText
         Test(10, 281, 1).WithChance(new ChanceClause(11, 0, 9)),
         Test(10, 281, 1).WithChance(new ChanceClause(11, 10, 10)),
         Test(10, 281, 2),
-        Test(10, 281, 2),
+        Test(10, 285, 2),
     ];
 }
