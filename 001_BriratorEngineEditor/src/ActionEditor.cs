@@ -183,20 +183,20 @@ internal sealed class ActionEditor
     public void RequestRemovePair(short action, int slot)
         => Ask(action, () => ActionEditing.RemovePair(_source, action, slot));
 
-    // §2.9: the message this one says, or -1 for none.
+    // The message this one says, or -1 for none.
     public void RequestMessage(short action, short id)
         => Ask(action, () => ActionEditing.SetMessage(_source, action, id));
 
-    // §2.5: append `follower` to this trigger's chain. Ask's failure is shown
+    // Appends `follower` to this trigger's chain. Ask's failure is shown
     // under the dropdown via WhyNoFollow.
     public void RequestFollow(short action, TriggerFollower follower)
         => Ask(action, () => TriggerFollowers.Add(_source, action, follower));
 
-    // §2.5: detach `follower` from whichever chain holds it.
+    // Detaches `follower` from whichever chain holds it.
     public void RequestUnfollow(short action, TriggerFollower follower)
         => Ask(action, () => TriggerFollowers.Remove(_source, follower));
 
-    // §2.6: give this delay timer one of its own countdowns.
+    // Gives this delay timer one of its own countdowns.
     public void RequestNewCountdown(short action)
         => Ask(action, () => DelayedActions.Create(_source, action, out _, out _));
 
@@ -206,7 +206,7 @@ internal sealed class ActionEditor
     public void RequestRemoveCountdown(short action, short countdown)
         => Ask(action, () => DelayedActions.Remove(_source, countdown));
 
-    // §2.6 Action2: the delay between this countdown's firings, in whole seconds.
+    // The delay between this countdown's firings, in whole seconds.
     public void RequestCountdownDelay(short action, short countdown, int seconds)
         => Ask(action, () => TimerEditing.SetDelay(_source, countdown, seconds));
 
