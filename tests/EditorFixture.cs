@@ -40,8 +40,8 @@ internal sealed class EditorFixture : IDisposable
         var zone = Zones.Zones[0];
         var (file, text) = DorbeVia.Core.Data.File.Msn.NewMission.Build(0, zone.Zone, false, zone.Width, zone.Height);
         var opened = MissionOpener.OpenNew(Content, Install, name,
-            ((ByteTransformer<MissionFile>)new MissionFileTransformer()).Write(file),
-            ((ByteTransformer<MissionStringFile>)new MissionStringFileTransformer()).Write(text), null, _cache,
+            new MissionFileTransformer().Write(file),
+            new MissionStringFileTransformer().Write(text), null, _cache,
             out var source, out var squad, out var failure);
         return Edit(opened, failure, name, source, squad);
     }

@@ -60,7 +60,7 @@ public class EditorPropertyTests
         mission.Fitter.RunRequest();
         var fit = mission.Fitter.Fit(herc, null)!.Value;
         Assert.Equal(3, fit.Weapons[2]);
-        Assert.Equal((short)Brirator.Engine.Shell.ShellHangar.FitGuidance(3), fit.Ammo[2]);
+        Assert.Equal(Brirator.Engine.Shell.ShellHangar.FitGuidance(3), fit.Ammo[2]);
         mission.Fitter.RequestWeapon(herc, 3, 19);
         mission.Fitter.RunRequest();
         Assert.Equal(0, mission.Fitter.Fit(herc, null)!.Value.Ammo[3]);

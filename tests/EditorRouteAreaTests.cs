@@ -20,7 +20,7 @@ public class EditorRouteAreaTests
     /// <summary>A camera high over a spot and looking straight down, so the spot is the middle of the view.</summary>
     private static Camera Over(EditorMission mission, int x, int y) => new()
     {
-        Position = new Vec3i(x, y, (int)mission.Scene.World.Terrain.HeightAtWorld(x, y) + 20000),
+        Position = new Vec3i(x, y, mission.Scene.World.Terrain.HeightAtWorld(x, y) + 20000),
         Pitch = -MathF.PI / 2,
     };
 

@@ -33,9 +33,9 @@ public class FileTransformerTests
         var bytes = Le((short)1, (short)7, (short)50, (short)60, (short)4, (short)300, (short)9, (short)2, (short)1);
         var inf = new HercInfoTransformer().Parse(bytes);
         var entry = inf.Data[0];
-        Assert.Equal((7, 50, 60, 4, 300, 9, 2, 1), ((int)entry.HercId, (int)entry.Weight, (int)entry.Speed,
-            (int)entry.HardpointTotal, (int)entry.SalvageReq, (int)entry.Unknown0A, (int)entry.BuildMissionCount,
-            (int)entry.AvailabilityFlag));
+        Assert.Equal((7, 50, 60, 4, 300, 9, 2, 1), (entry.HercId, entry.Weight, entry.Speed,
+            entry.HardpointTotal, entry.SalvageReq, entry.Unknown0A, entry.BuildMissionCount,
+            entry.AvailabilityFlag));
         Assert.Equal(bytes, new HercInfoTransformer().Write(inf));
     }
 

@@ -65,7 +65,7 @@ internal sealed class CampaignVariablePicker
         // appears under "Any campaign variable".
         short? typed = short.TryParse(_filter.Trim(), out short number) && number is >= 0
             and < 1000
-                ? (short?)number
+                ? number
                 : null;
 
         var uses = CampaignVariableUses.Of(source.Mission);

@@ -88,7 +88,7 @@ internal sealed class DebriefView
             else
             {
                 held = true;
-                DrawDimmed(MissionTextEditing.TextUnder(source, line.Id, (short)-1) ?? string.Empty);
+                DrawDimmed(MissionTextEditing.TextUnder(source, line.Id, -1) ?? string.Empty);
             }
 
             ImGui.PopID();
@@ -127,7 +127,7 @@ internal sealed class DebriefView
         foreach (var line in lines)
         {
             ImGui.PushID(line.Slot);
-            if (MissionTextEditing.TextUnder(source, line.Id, (short)-1) is { } text)
+            if (MissionTextEditing.TextUnder(source, line.Id, -1) is { } text)
             {
                 DrawLine(line, -1, text);
             }
@@ -139,7 +139,7 @@ internal sealed class DebriefView
             ImGui.PopID();
         }
 
-        DrawMovie(source, (short)-1);
+        DrawMovie(source, -1);
         ImGui.PopID();
     }
 
@@ -214,7 +214,7 @@ internal sealed class DebriefView
         var own = DebriefText.MovieUnder(source, condition);
         // An outcome with no movie of its own shows the Otherwise movie, dimmed. Both null and -1
         // read as none.
-        var shown = own ?? DebriefText.MovieUnder(source, (short)-1);
+        var shown = own ?? DebriefText.MovieUnder(source, -1);
         var word = shown is null or -1 ? "Movie: none" : $"Movie: {shown}";
         if (own is not null || condition == -1)
         {

@@ -67,11 +67,11 @@ internal sealed class FormationEditor
             FormationPlace? place = kind switch
             {
                 MissionUnitKind.Mech => _tables.Mechs.OffsetFor(formation, member) is { } mech
-                    ? new FormationPlace(mech.X, mech.Y, 0) : (FormationPlace?)null,
+                    ? new FormationPlace(mech.X, mech.Y, 0) : null,
                 MissionUnitKind.Flyer => _tables.Flyers.OffsetFor(formation, member) is { } flyer
-                    ? new FormationPlace(flyer.X, flyer.Y, 0) : (FormationPlace?)null,
+                    ? new FormationPlace(flyer.X, flyer.Y, 0) : null,
                 _ => _tables.Bases.OffsetFor(formation, member) is { } structure
-                    ? new FormationPlace(structure.X, structure.Y, structure.HeadingNudge) : (FormationPlace?)null,
+                    ? new FormationPlace(structure.X, structure.Y, structure.HeadingNudge) : null,
             };
             if (place is not { } found)
                 return places;
@@ -110,7 +110,7 @@ internal sealed class FormationEditor
                 {
                     _source.SetField(MsnField.GroupFormation, group, formation);
                     if (dropPad)
-                        _source.SetField(MsnField.GroupPaintsGround, group, (short)0);
+                        _source.SetField(MsnField.GroupPaintsGround, group, 0);
                 }));
             }
             catch (InvalidOperationException ex) { return ex.Message; }

@@ -248,7 +248,7 @@ internal sealed class MachineFitter(
         for (var slot = 0; slot < Slots; slot++)
         {
             var has = slot < capacity;
-            weapons[slot] = has ? (short)stock.WeaponAt(slot) : NoSlot;
+            weapons[slot] = has ? stock.WeaponAt(slot) : NoSlot;
             // Reads as has ? (Guidance ?? 5) : 5. A mount the stock fit lacks also gets 5.
             ammo[slot] = (short)(has ? stock.Mount(slot)?.Guidance ?? 5 : 5);
         }
@@ -275,7 +275,7 @@ internal sealed class MachineFitter(
         var herc = Fit(guid, option)?.Chassis;
         return herc is not null && HercGroups.IsCybrid(herc.Value)
             ? _cybrid.AmmoFor(herc.Value, mount, (short)weapon)
-            : (short)ShellHangar.FitGuidance(weapon);
+            : ShellHangar.FitGuidance(weapon);
     }
 
     /// <summary>Records a new chassis on the machine, with that chassis's own fit, once.</summary>

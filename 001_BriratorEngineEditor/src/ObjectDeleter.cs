@@ -62,7 +62,7 @@ internal sealed class ObjectDeleter
 
         // GUIDs only (wild -1 excluded).
         List<short> firedActions = check.FiredActions
-            .Select(action => source.RecordAt(action)?.GUID ?? (short)-1)
+            .Select(action => source.RecordAt(action)?.GUID ?? -1)
             .Where(guid => guid != -1).Distinct().ToList();
 
         // Each emptied group's namers, resolved the same way as the criteria namers.

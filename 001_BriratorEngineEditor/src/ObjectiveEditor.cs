@@ -75,7 +75,7 @@ internal sealed class ObjectiveEditor
             case ObjectSelection { Row: MechRow } structure:
                 return (1, structure.Guid);
             case ObjectSelection { Row: BaseRow } structure:
-                return ((short)3, structure.Guid);
+                return (3, structure.Guid);
             // This catches every other object row, so it must follow the two row cases.
             case ObjectSelection:
                 whyNot = "A flyer is not offered as a subject: no retail objective asks about "

@@ -57,14 +57,14 @@ internal sealed class PointSharers
             if (sharer.Record.Row == ObjectiveRow)
             {
                 // Name each objective once, however many of its points sit here.
-                if (drawn.Add((ObjectiveRow, (short)0, sharer.Record.Index)))
+                if (drawn.Add((ObjectiveRow, 0, sharer.Record.Index)))
                     Shown(() => _links.Objective(sharer.Record.Index));
                 continue;
             }
 
             // A record that cannot be found is counted the same as one whose GUID is -1, as a
             // random-table template.
-            var guid = _source.RecordAt(sharer.Record)?.GUID ?? (short)-1;
+            var guid = _source.RecordAt(sharer.Record)?.GUID ?? -1;
             if (guid == -1) { templates++; continue; }
 
             switch (sharer.Record.Row)

@@ -138,7 +138,7 @@ internal sealed class RandomTableView
                 ImGui.SameLine();
             }
 
-            bool highlighted = option.Range == (int?)highlight;
+            bool highlighted = option.Range == highlight;
             if (highlighted)
             {
                 ImGui.PushStyleColor(ImGuiCol.Text, HighlightColor);

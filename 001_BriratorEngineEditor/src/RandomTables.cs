@@ -167,8 +167,8 @@ internal sealed class RandomTables
 		{
 			found.Add(holder.Row switch
 			{
-			1 => ((string, EditorSelection?))($"Condition {((MapObject)ConditionEditing.Records(_source)[holder.Index]).GUID}",
-							new ConditionSelection(((MapObject)ConditionEditing.Records(_source)[holder.Index]).GUID)),
+			1 => ($"Condition {ConditionEditing.Records(_source)[holder.Index].GUID}",
+							new ConditionSelection(ConditionEditing.Records(_source)[holder.Index].GUID)),
 			2 => ("The mission's start settings", null),
 			3 => ("A briefing movie", null),
 			4 => ("The mission text", null),

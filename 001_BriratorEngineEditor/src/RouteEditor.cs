@@ -97,7 +97,7 @@ internal sealed class RouteEditor
         // Group record ids are turned into GUIDs. Ids with no record map to -1 and are dropped,
         // and each group is listed once.
         var groups = names.Groups
-            .Select(id => source.RecordAt(id)?.GUID ?? (short)-1)
+            .Select(id => source.RecordAt(id)?.GUID ?? -1)
             .Where(group => group != -1)
             .Distinct()
             .ToList();
@@ -141,7 +141,7 @@ internal sealed class RouteEditor
             }
 
             // -1 as the route leaves the selection untouched after the route is gone.
-            return Commit(() => RouteEditing.Delete(_source, route), (short)-1, -1);
+            return Commit(() => RouteEditing.Delete(_source, route), -1, -1);
         };
     }
 

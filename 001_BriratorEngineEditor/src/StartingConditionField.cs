@@ -103,7 +103,7 @@ internal sealed class StartingConditionField
         if (_draftFor is { } draft && draft != key.Guid && !ImGui.IsAnyItemActive())
             _draftFor = null;
 
-        var value32 = _draftFor == key.Guid ? _draft : (int)current;
+        var value32 = _draftFor == key.Guid ? _draft : current;
         ImGui.SetNextItemWidth(ScaledImGui.Scaled(56f));
 
         if (ImGui.InputInt("##percent", ref value32, 0, 0))

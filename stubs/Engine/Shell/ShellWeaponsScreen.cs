@@ -13,7 +13,7 @@ public static class ShellWeaponsScreen
     public static IReadOnlyList<int> GuidanceKinds { get; } = [0, 1, 2, 3, 4];
 
     /// <summary>The weapon's row, -1 when the screen does not list it.</summary>
-    public static int RowOfWeapon(short weapon) => Array.IndexOf(RowWeapons, (int)weapon);
+    public static int RowOfWeapon(short weapon) => Array.IndexOf(RowWeapons, weapon);
 
     public static bool TakesGuidance(short weapon) => weapon >= FirstLauncher && RowOfWeapon(weapon) >= 0;
 }

@@ -128,7 +128,7 @@ public static class DebriefText
     {
         LossLine? loss = LossLineOf(document);
         // With no loss line, lossId is null and the filter below excludes no message.
-        short? lossId = (short?)loss?.Line.Id;
+        short? lossId = loss?.Line.Id;
         var warnings = Lines(document).Select(line => line.Id)
             .Where(id => id != lossId)
             .ToHashSet();

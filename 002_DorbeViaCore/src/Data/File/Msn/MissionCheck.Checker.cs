@@ -379,7 +379,7 @@ public static partial class MissionCheck
 
       // The squad is counted as side 0. A group GUID that has no record gives null.
       return side == _squad
-        ? (short)0
+        ? 0
         : _layout.Entry<MissionGroup164>(side)?.Fields is { } group
           ? Normal(group.Side)
           : null;

@@ -800,7 +800,7 @@ public static class RandomTableEditing
             MechRosterEntry144 mech => mech.ConditionRef,
             FlyerRosterEntry102 flyer => flyer.ConditionRef,
             BaseRosterEntry62 structure => structure.ConditionRef,
-            _ => (short)-1,
+            _ => -1,
         };
         return TableOfRange(document, refer) is { } table &&
             Table(document, table) is { WhyFixed: null }

@@ -53,7 +53,7 @@ public static class SquadRoster
         var member = group.MemberRefs[slot];
         // A reference to a HERC no longer on roster 12 reads as empty, so a dangling member ends
         // the packed list just as -1 does.
-        return member != -1 && layout.Entry((int)MechRow, member) is not null ? member : (short)-1;
+        return member != -1 && layout.Entry(MechRow, member) is not null ? member : (short)-1;
     }
 
     /// <summary>The filled squad positions, the player's HERC included: the first place left empty ends them.</summary>
@@ -189,7 +189,7 @@ public static class SquadRoster
             }
 
             // The old last place is cleared so the list stays packed.
-            document.SetField(MsnField.GroupMember(positions - 1), squad, (short)-1);
+            document.SetField(MsnField.GroupMember(positions - 1), squad, -1);
             // The HERC is deleted after the squad has stopped naming it.
             RosterDeletion.Take(document, MechRow, guid, check);
         });

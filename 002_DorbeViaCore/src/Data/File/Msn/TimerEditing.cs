@@ -170,7 +170,7 @@ public static class TimerEditing
             }
 
             // The old last place is emptied so the triggers stay a prefix.
-            document.SetField(MsnField.TimerFired(last), timer, (short)-1);
+            document.SetField(MsnField.TimerFired(last), timer, -1);
         });
     }
 
