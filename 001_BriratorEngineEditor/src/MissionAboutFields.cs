@@ -85,11 +85,11 @@ internal sealed class MissionAboutFields
 
         // While this field owns the draft it shows the draft, not the model, since the model
         // changes only when the field is left.
-        string text1 = _field == field ? _draft : text ?? string.Empty;
-        if (ImGui.InputText("##" + field, ref text1, LineBytes, flags))
+        string shown = _field == field ? _draft : text ?? string.Empty;
+        if (ImGui.InputText("##" + field, ref shown, LineBytes, flags))
         {
             _field = field;
-            _draft = text1;
+            _draft = shown;
         }
         // Let reads ImGui's last-item state, so it must follow the InputText with no other item
         // drawn between.
@@ -100,14 +100,14 @@ internal sealed class MissionAboutFields
     /// Returns whether to write it back — see <see cref="Line"/>.</summary>
     private bool Description(string text, out string value)
     {
-        string text1 = _field == "description" ? _draft : text ?? string.Empty;
+        string shown = _field == "description" ? _draft : text ?? string.Empty;
         // Six text lines plus top and bottom frame padding; a width of -1 fills the row.
         var size = new Vector2(-1, ImGui.GetTextLineHeight() * DescriptionLines + ImGui.GetStyle().FramePadding.Y * 2);
 
-        if (_description.Draw("##description", ref text1, 65536, size))
+        if (_description.Draw("##description", ref shown, 65536, size))
         {
             _field = "description";
-            _draft = text1;
+            _draft = shown;
         }
         return Let("description", text, out value);
     }
@@ -134,11 +134,11 @@ internal sealed class MissionAboutFields
         }
 
         // Trimmed, so a field holding only whitespace becomes absent.
-        string text1 = _draft.Trim();
+        string trimmed = _draft.Trim();
         _field = null;
         _draft = string.Empty;
 
-        value = text1.Length > 0 ? text1 : null;
+        value = trimmed.Length > 0 ? trimmed : null;
         // Only an edited field that was just left and now differs is reported. A stored empty
         // string counts as absent, so typing " Bob " over "Bob", or clearing "", reports nothing.
         return committed && value != (string.IsNullOrEmpty(text) ? null : text);

@@ -98,10 +98,10 @@ public sealed record MissionAbout(string? Author, string? Description, string? D
     private static string Clean(string text)
     {
         // A leading byte-order mark is dropped and every line ending becomes \n before the split.
-        var text0 = text.TrimStart('\uFEFF').ReplaceLineEndings("\n");
-        var cleaned = new StringBuilder(text0.Length);
+        var unified = text.TrimStart('\uFEFF').ReplaceLineEndings("\n");
+        var cleaned = new StringBuilder(unified.Length);
 
-        foreach (var ch in text0)
+        foreach (var ch in unified)
         {
             if (ch == '\t')
             {
