@@ -254,7 +254,7 @@ internal sealed class FeatureMoves
         short[] points = PointsOf(target);
 
         int space = target is WaypointTarget { Route: { } route } &&
-                    _source.Layout.Entry(8, route)?.Supplier(4).CopiedFrom is not null
+                    _source.Layout.Entry(RouteRow, route)?.Supplier(4).CopiedFrom is not null
             ? 0
             : 1;
 

@@ -207,7 +207,7 @@ namespace Brirator.Engine.Editor
         {
             // The layout's number decides membership: a guid the layout does not list is reported
             // as not in the mission, whatever the plan holds.
-            int? number = MissionText.NumberIn(Layout, 9, guid);
+            int? number = MissionText.NumberIn(Layout, AreaRow, guid);
             if (number == null) return new RecordName("An area not in the mission");
 
             string shape = "Box";
@@ -243,7 +243,7 @@ namespace Brirator.Engine.Editor
         /// <summary>Route <paramref name="guid"/>: whose order it is — <c>Route 7 (player's squad, loop)</c>.</summary>
         public RecordName Route(short guid)
         {
-            int? number = MissionText.NumberIn(Layout, 8, guid);
+            int? number = MissionText.NumberIn(Layout, RouteRow, guid);
             if (number == null) return new RecordName("A route not in the mission");
 
             PlannedRoute route = _index.Route(guid);
@@ -269,14 +269,14 @@ namespace Brirator.Engine.Editor
         /// </summary>
         public string RouteInSentence(short guid)
         {
-            int? number = MissionText.NumberIn(Layout, 8, guid);
+            int? number = MissionText.NumberIn(Layout, RouteRow, guid);
             return number == null ? "no route" : $"route {number}";
         }
 
         /// <summary>Trigger <paramref name="guid"/>: when it fires and what it does — <c>Trigger 3: A HERC enters area 13 (sends a message)</c>.</summary>
         public RecordName Trigger(short guid)
         {
-            int? number = MissionText.NumberIn(Layout, 10, guid);
+            int? number = MissionText.NumberIn(Layout, ActionRow, guid);
             if (number == null) return new RecordName("A trigger not in the mission");
 
             string cause = Cause(guid);
@@ -299,13 +299,13 @@ namespace Brirator.Engine.Editor
             {
                 // Areas the layout does not number are dropped from the list. Areas 3, 5 and 8
                 // read as "enters area 3, 5 or 8".
-                List<int> clauses = named.Areas.Select(area => MissionText.NumberIn(Layout, 9, area)).OfType<int>().ToList();
+                List<int> clauses = named.Areas.Select(area => MissionText.NumberIn(Layout, AreaRow, area)).OfType<int>().ToList();
                 return $"{Who(fields)} enters area {Alternatives(clauses)}";
             }
 
             TriggerLinks links = _index.Links(guid);
             // Countdowns with no layout number are dropped, as areas are.
-            var countdowns = links.FiringCountdowns.Select(countdown => MissionText.NumberIn(Layout, 11, countdown)).OfType<int>().ToList();
+            var countdowns = links.FiringCountdowns.Select(countdown => MissionText.NumberIn(Layout, TimerRow, countdown)).OfType<int>().ToList();
             if (countdowns.Count > 0) return $"countdown {Alternatives(countdowns)} runs out";
 
             if (links.Engaged.Count > 0) return $"{AnyOf(links.Engaged)} is engaged";
@@ -371,7 +371,7 @@ namespace Brirator.Engine.Editor
             // A single countdown is named by its number only when the layout numbers it; otherwise
             // it is counted.
             if (countdowns.Count > 0) effects.Add(countdowns.Count == 1
-                && MissionText.NumberIn(Layout, 11, countdowns[0].Countdown) is int number
+                && MissionText.NumberIn(Layout, TimerRow, countdowns[0].Countdown) is int number
                     ? $"starts countdown {number}" : $"starts {countdowns.Count} countdowns");
 
             MissionActionFields fields = Layout.Entry<MissionActionFields>(guid)?.Fields;
@@ -395,7 +395,7 @@ namespace Brirator.Engine.Editor
         /// <summary>Countdown <paramref name="guid"/>: its duration and what starts it — <c>Countdown: 10 seconds from mission start</c>, numbered <c>(countdown 3)</c>.</summary>
         public RecordName Countdown(short guid)
         {
-            int? number = MissionText.NumberIn(Layout, 11, guid);
+            int? number = MissionText.NumberIn(Layout, TimerRow, guid);
             ActionTimerFields timer = Layout.Entry<ActionTimerFields>(guid)?.Fields;
             // A countdown needs both a layout number and its own record to be named.
             if (number == null || timer == null) return new RecordName("A countdown not in the mission");
